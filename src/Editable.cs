@@ -1,0 +1,12 @@
+namespace Circuit
+{
+	/// <summary>
+	/// Has no members.
+	/// </summary>
+	public class Editable
+	{
+		public Editable ()
+		{
+		}
+	}
+}
