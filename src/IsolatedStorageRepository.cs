@@ -462,6 +462,7 @@ namespace Circuit
         public bool CanShare
         {
             get { return Folder != "Examples"; }
+            set { }
         }
         public bool CanDelete
         {
