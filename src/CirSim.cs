@@ -2723,6 +2723,14 @@ namespace Circuit
         /// radius wins. Otherwise the first element whose bounding box holds the point is returned,
         /// with Post and Point null.
         /// </summary>
+        /// <summary>
+        /// A touch finds posts and end points within half a grid cell.
+        /// </summary>
+        public Hit HitTest(PointF pt)
+        {
+            return HitTest(pt, GridSize / 2);
+        }
+
         public Hit HitTest(PointF pt, float radius)
         {
             var hit = new Hit();
@@ -3369,7 +3377,7 @@ namespace Circuit
                 if (fromPost != null && !(fromPost.Element is WireElm))
                     initialDir = fromPost.Element.GetPostDirection(fromPost.Post);
                 if (toPost != null && !(toPost.Element is WireElm))
-                    finalDir = toPost.Element.GetPostDirection(toPost.Post);
+                    finalDir = -toPost.Element.GetPostDirection(toPost.Post);
 
                 var astar = new Astar(this, elmList, initialDir, finalDir);
                 double cost = 0;

@@ -1,7 +1,6 @@
 using System;
 using CrossGraphics;
 using System.Linq;
-using CrossGraphics.XPF;
 
 namespace Circuit
 {

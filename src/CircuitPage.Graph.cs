@@ -1,22 +1,12 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq.Expressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Linq;
 using System.Xml.Linq;
-using System.Windows.Resources;
 
-using Microsoft.Phone.Controls;
-using Microsoft.Phone.Shell;
 
 using Circuit;
 using CrossGraphics;
-using System.Windows.Interop;
 
 namespace Circuit
 {

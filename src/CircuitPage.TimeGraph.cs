@@ -1,14 +1,7 @@
 using System;
 using System.Drawing;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Linq;
 using System.Xml.Linq;
-using Microsoft.Phone.Controls;
-using Microsoft.Phone.Shell;
 
 namespace Circuit
 {

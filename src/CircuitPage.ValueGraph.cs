@@ -1,12 +1,5 @@
 using System;
 using System.Drawing;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using Microsoft.Phone.Controls;
-using Microsoft.Phone.Shell;
 
 namespace Circuit
 {

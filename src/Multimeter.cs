@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using CrossGraphics;
+using Color = CrossGraphics.Color;
 using System.Collections.Generic;
 using System.Linq;
 

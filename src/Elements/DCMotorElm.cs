@@ -139,7 +139,7 @@ namespace Circuit.Elements
 		void SimulateMechanics()
 		{
 			// The stored current is used as the armature current, giving torque = kphi·I.
-			_torque = _kphi * bu;
+			_torque = _kphi * current;
 			// Explicit Euler step: inertia times the speed change equals drive torque minus
 			// viscous friction.
 			var acceleration = (_torque - _angularFriction * _angularVel) / (_inertia);
@@ -183,7 +183,7 @@ namespace Circuit.Elements
 		{
 			// The current through the resistor between nodes 3 and 2 is the motor current used for
 			// torque.
-			bu = (volts[3] - volts[2]) / _resistance;
+			current = (volts[3] - volts[2]) / _resistance;
 		}
 
 		public override void stamp()
@@ -198,6 +198,7 @@ namespace Circuit.Elements
 			// The source voltage is updated each step from the current speed, so back-EMF opposes
 			// the drive.
 			Circuit.updateVoltageSource(nodes[0], nodes[3], voltSource, -BackEmf);
+			_ind.doStep();
 		}
 
 		public override void startIteration()
@@ -299,13 +300,13 @@ namespace Circuit.Elements
 			if (x == 4)
 				return BackEmf;
 			if (x == 5)
-				return bu;
+				return current;
 			if (x == 6)
 				return _torque;
 			if (x == 7)
 				return _angularVel * 60 / (2 * Math.PI);
 			if (x == 8)
-				return Math.Abs((volts[0] - volts[1]) * bu);
+				return Math.Abs((volts[0] - volts[1]) * current);
 			return 0;
 		}
 

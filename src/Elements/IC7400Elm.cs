@@ -3,13 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
-using CircuitSimulator.CirSim;
-using CircuitSimulator;
-using CircuitSimulatorClasses;
 using CrossGraphics;
 
 

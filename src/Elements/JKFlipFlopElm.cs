@@ -1,5 +1,4 @@
 using Circuit;
-using Circuit.Themes;
 
 namespace Circuit.Elements
 {

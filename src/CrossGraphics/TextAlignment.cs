@@ -1,0 +1,11 @@
+namespace CrossGraphics
+{
+	/// <summary>
+	/// Where text sits across the width of its rectangle.
+	/// </summary>
+	public enum TextAlignment
+	{
+		Left,
+		Center,
+	}
+}

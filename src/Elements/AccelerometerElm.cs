@@ -1,0 +1,12 @@
+namespace Circuit.Elements
+{
+	public class AccelerometerElm : CircuitElm
+	{
+		public AccelerometerElm(CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st)
+			: base(sim, xa, ya, xb, yb, f)
+		{
+		}
+
+		public override int GetTypeId() { return 174; }
+	}
+}

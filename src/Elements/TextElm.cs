@@ -1,0 +1,12 @@
+namespace Circuit.Elements
+{
+	public class TextElm : CircuitElm
+	{
+		public TextElm(CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st)
+			: base(sim, xa, ya, xb, yb, f)
+		{
+		}
+
+		public override int GetTypeId() { return 'x'; }
+	}
+}

@@ -1,0 +1,9 @@
+namespace Circuit
+{
+    public enum UserInterfaceIdiom
+    {
+        Phone,
+        Pad,
+        Desktop,
+    }
+}
