@@ -1,5 +1,11 @@
+using CrossGraphics;
+
 namespace Circuit.Elements
 {
+	/// <summary>
+	/// Holds its one post at 0 V through a voltage source to the ground node; the symbol sits at
+	/// the far end.
+	/// </summary>
 	public class GroundElm : CircuitElm
 	{
 		public GroundElm(CirSim sim, int xa, int ya, int xb, int yb, int f, StringTokenizer st)
@@ -8,5 +14,66 @@ namespace Circuit.Elements
 		}
 
 		public override int GetTypeId() { return 'g'; }
+
+		public override int getPostCount() { return 1; }
+		public override int getVoltageSourceCount() { return 1; }
+		public override bool hasGroundConnection(int n1) { return true; }
+
+		/// <summary>
+		/// A 0 V link to ground, so loops through two grounds are found like wire loops.
+		/// </summary>
+		public override bool isWire() { return true; }
+		public override bool IsPolarityReversible { get { return false; } }
+
+		public override void stamp()
+		{
+			Circuit.stampVoltageSource(0, nodes[0], voltSource, 0);
+		}
+
+		/// <summary>
+		/// The source current runs from ground into the post, so the current into ground is its
+		/// negative.
+		/// </summary>
+		public override void setCurrent(int vs, double c) { current = -c; }
+
+		public override double getVoltageDiff() { return volts[0]; }
+
+		CircuitPoint[] _bars;
+
+		public override void UpdatePoints()
+		{
+			base.UpdatePoints();
+			setBbox(point1, point2, 11);
+			// Three bars past the end of the lead, each shorter than the one before.
+			_bars = new CircuitPoint[6];
+			for (int i = 0; i != 3; i++)
+			{
+				double f = dn > 0 ? 1 + i * 5 / dn : 1;
+				_bars[2 * i] = interpPoint(point1, point2, f, 10 - i * 4);
+				_bars[2 * i + 1] = interpPoint(point1, point2, f, i * 4 - 10);
+				adjustBbox(_bars[2 * i], _bars[2 * i + 1]);
+			}
+		}
+
+		protected override void draw(IGraphics g)
+		{
+			setVoltageColor(g, 0);
+			drawThickLine(g, point1, point2);
+			for (int i = 0; i != 3; i++)
+				drawThickLine(g, _bars[2 * i], _bars[2 * i + 1]);
+			updateDotCount();
+			drawDots(g, point1, point2, curcount);
+			drawPosts(g);
+		}
+
+		public override void getInfo(string[] arr)
+		{
+			arr[0] = "Ground";
+			arr[1] = "I = " + getCurrentText(current);
+		}
+
+		public override bool CanScope(int n) { return n == 1; }
+
+		public override double getScopeValue(int n) { return n == 1 ? current : 0; }
 	}
 }
