@@ -16,7 +16,7 @@ namespace Circuit.Elements
 		{
 			get
 			{
-				return "Plays 2kHz audio when the DC voltage is greater than 2 V.";
+				return "Plays 4kHz audio when the DC voltage is greater than 2 V.";
 			}
 		}
 

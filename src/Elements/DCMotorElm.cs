@@ -163,17 +163,6 @@ namespace Circuit.Elements
 			return 2;
 		}
 
-		/// <summary>
-		/// Internal path: post 0 to node 3 (EMF source), node 3 to node 2 (resistor), node 2 to
-		/// post 1 (inductor).
-		/// </summary>
-		public override bool getConnection(int n1, int n2)
-		{
-			var a = Math.Min(n1, n2);
-			var b = Math.Max(n1, n2);
-			return (a == 0 && b == 2) || (a == 2 && b == 3) || (a == 1 && b == 3);
-		}
-
 		public override int getVoltageSourceCount()
 		{
 			return 1;
@@ -186,6 +175,10 @@ namespace Circuit.Elements
 			current = (volts[3] - volts[2]) / _resistance;
 		}
 
+		/// <summary>
+		/// Internal path: post 0 to node 3 (EMF source), node 3 to node 2 (resistor), node 2 to
+		/// post 1 (inductor), so the posts conduct to each other as the base's getConnection says.
+		/// </summary>
 		public override void stamp()
 		{
 			Circuit.stampResistor(nodes[2], nodes[3], _resistance);

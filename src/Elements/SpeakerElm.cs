@@ -26,6 +26,11 @@ namespace Circuit.Elements
             _peakAmplitude = st.NextDouble(2.192);
         }
 
+        public override string dump()
+        {
+            return base.dump() + " " + DV(_peakAmplitude);
+        }
+
         protected override double GetDefaultResistance() { return 75;  }
         public override int GetTypeId()  { return 69; }
         public override bool IsPolarityReversible { get { return false; } }
