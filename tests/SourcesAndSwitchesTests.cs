@@ -54,6 +54,17 @@ namespace Circuit.Tests
 		}
 
 		[Fact]
+		public void GroundsMayShareANodeOrBeJoinedByWires ()
+		{
+			var sim = TestCircuit.Load (
+				"R 64 64 64 32 0 0 40 5 0 0 0.5\nr 64 64 64 160 0 1000\ng 64 160 64 192 0\n" +
+				"g 64 160 96 160 0\nw 64 160 160 160 0\ng 160 160 160 192 0");
+			TestCircuit.Run (sim, 0.01);
+			Assert.False (sim.HasError);
+			Assert.Equal (0.005, TestCircuit.Elm (sim, 1).getCurrent (), 6);
+		}
+
+		[Fact]
 		public void AcAndSquareSourcesFollowTheirWaveforms ()
 		{
 			var sim = TestCircuit.Load (

@@ -3,8 +3,8 @@ using CrossGraphics;
 namespace Circuit.Elements
 {
 	/// <summary>
-	/// Holds its one post at 0 V through a voltage source to the ground node; the symbol sits at
-	/// the far end.
+	/// Holds its one post at 0 V through a negligible resistance to the ground node, so any number
+	/// of grounds may share a node; the symbol sits at the far end.
 	/// </summary>
 	public class GroundElm : CircuitElm
 	{
@@ -16,25 +16,21 @@ namespace Circuit.Elements
 		public override int GetTypeId() { return 'g'; }
 
 		public override int getPostCount() { return 1; }
-		public override int getVoltageSourceCount() { return 1; }
 		public override bool hasGroundConnection(int n1) { return true; }
 
-		/// <summary>
-		/// A 0 V link to ground, so loops through two grounds are found like wire loops.
-		/// </summary>
-		public override bool isWire() { return true; }
 		public override bool IsPolarityReversible { get { return false; } }
+
+		const double Resistance = 1e-6;
 
 		public override void stamp()
 		{
-			Circuit.stampVoltageSource(0, nodes[0], voltSource, 0);
+			Circuit.stampResistor(0, nodes[0], Resistance);
 		}
 
 		/// <summary>
-		/// The source current runs from ground into the post, so the current into ground is its
-		/// negative.
+		/// The current flowing from the post into ground.
 		/// </summary>
-		public override void setCurrent(int vs, double c) { current = -c; }
+		public override void calculateCurrent() { current = volts[0] / Resistance; }
 
 		public override double getVoltageDiff() { return volts[0]; }
 
