@@ -173,7 +173,7 @@ namespace Circuit
 			Deleted = true;
 		}
 
-		public virtual double MinSimBandwidth { get { return CirSim.MinSimBandwidth; } }
+		public virtual double MinSimBandwidth { get { return CirSim.DefaultSimBandwidth; } }
 		public virtual bool NeedsPowerOf2SimBandwidth { get { return false; } }
 
 		#endregion

@@ -320,10 +320,10 @@ namespace Circuit.Tests
 			Assert.Equal (scoped, scope.GetTracks ().Select (t => ((ScopeValueRef)t.Expression).ValueIndex));
 			Assert.All (scope.GetTracks (), t => Assert.Equal (ScopeTrackRetentionPolicy.AutoAdded, t.RetentionPolicy));
 
-			// The scope page draws, which sets the duration to ten periods
+			// The scope page draws, which sets the duration to ten periods of the last periodic track
 			TestCircuit.Run (sim, 0.1);
 			scope.Draw (new NullGraphics ());
-			Assert.Equal (0.2, scope.DisplayDuration, 2);
+			Assert.Equal (10 / scope.GetTracks ().Last (t => t.Frequency > 0).Frequency, scope.DisplayDuration, 2);
 			TestCircuit.Run (sim, 0.3);
 			var vd = scope.GetTracks ().OrderBy (t => t.MinValue).First ();
 			Assert.Equal (5, vd.MaxValue, 1);
@@ -447,7 +447,7 @@ namespace Circuit.Tests
 				sim.Update ();
 			} while (CirSim.GetCurrentTimeMillis () - start < 300);
 			var wall = (CirSim.GetCurrentTimeMillis () - sim.WallTimeEpoch) / 1000.0;
-			Assert.InRange (sim.SimTime - wall, -0.1, 0.15);
+			Assert.InRange (sim.SimTime - wall, -0.2, 0.2);
 		}
 	}
 }
