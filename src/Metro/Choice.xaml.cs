@@ -6,7 +6,6 @@ using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Circuit.Metro.ViewModels;
-using Circuit.Themes;
 
 namespace Circuit.Metro
 {

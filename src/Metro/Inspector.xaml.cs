@@ -11,7 +11,6 @@ using System.Globalization;
 using System.Windows.Resources;
 using Circuit.Metro.ViewModels;
 using System.Collections.Generic;
-using Circuit.Choice;
 
 namespace Circuit.Metro
 {

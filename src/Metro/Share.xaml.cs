@@ -9,7 +9,6 @@ using System.Windows.Navigation;
 using System.Windows.Media.Imaging;
 using System.IO;
 using Microsoft.Xna.Framework.Media;
-using CrossGraphics.XPF;
 
 namespace Circuit.Metro
 {
