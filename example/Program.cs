@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using Circuit;
+using Circuit.Stubs;
 
 namespace Circuit.Example
 {
@@ -29,7 +30,7 @@ namespace Circuit.Example
 			var inv = CultureInfo.InvariantCulture;
 			var seconds = 3.0;
 			string wavOut = null, wavIn = null;
-			double[] accel = null;
+			Accelerometer accel = null;
 			try {
 				for (var i = 1; i < args.Length; i++) {
 					switch (args [i]) {
@@ -40,10 +41,10 @@ namespace Circuit.Example
 						wavIn = args [++i];
 						break;
 					case "--accel":
-						accel = new [] {
-							double.Parse (args [++i], inv),
-							double.Parse (args [++i], inv),
-							double.Parse (args [++i], inv)
+						accel = new Accelerometer {
+							X = double.Parse (args [++i], inv),
+							Y = double.Parse (args [++i], inv),
+							Z = double.Parse (args [++i], inv)
 						};
 						break;
 					default:
@@ -62,6 +63,12 @@ namespace Circuit.Example
 			var circuit = new CirSim (repo);
 			circuit.ReadDump (repo.CurrentRevisionDump, false);
 			circuit.Error += (s, e) => Console.WriteLine ("Simulation error: " + e.Message);
+			if (wavOut != null)
+				circuit.NewAudioPlayer = f => new WavAudioPlayer (f, wavOut);
+			if (wavIn != null)
+				circuit.NewAudioRecorder = f => new WavAudioRecorder (f, wavIn);
+			if (accel != null)
+				circuit.GetCurrentAccel = accel.GetCurrentAccel;
 
 			var updater = new CircuitUpdater (circuit);
 			updater.Run ();
