@@ -3,13 +3,15 @@ using System.Threading;
 namespace Circuit
 {
 	/// <summary>
-	/// Runs a circuit on a background thread, calling CirSim.Update over and over until Stop.
+	/// Runs a circuit on a background thread, calling CirSim.Update once a frame until Stop. Each
+	/// Update steps the circuit up to the wall-clock time, so the pause keeps it in pace.
 	/// </summary>
 	public class CircuitUpdater
 	{
 		readonly CirSim _circuit;
 		Thread _thread;
 		volatile bool _running;
+		const int FrameMillis = 16;
 
 		public CircuitUpdater (CirSim circuit)
 		{
@@ -20,8 +22,10 @@ namespace Circuit
 		{
 			_running = true;
 			_thread = new Thread (() => {
-				while (_running)
+				while (_running) {
 					_circuit.Update ();
+					Thread.Sleep (FrameMillis);
+				}
 			});
 			_thread.IsBackground = true;
 			_thread.Start ();

@@ -109,6 +109,9 @@ namespace Circuit
         /// </summary>
         public static string PrintString(double value, string unit)
         {
+            // Below one unit of the smallest prefix the value shows as 0.
+            if (Math.Abs(Scale(value, -MinThousands)) < 1)
+                value = 0;
             var thousands = ThousandsOf(value);
             var m = RoundSignificant(Scale(value, -thousands), 3);
             // 999.6 rounds to 1000: move to the next prefix.
