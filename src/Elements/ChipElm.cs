@@ -213,7 +213,7 @@ namespace Circuit.Elements
 			{
 				if (p != null)
 				{
-					p.value = false;
+					p.value = p.output && p.lineOver;
 					p.current = 0;
 				}
 			}
