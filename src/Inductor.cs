@@ -26,6 +26,7 @@ namespace Circuit
 		{
 			_inductance = inductance;
 			_current = current;
+			_curSourceValue = current;
 			_trapezoid = trapezoid;
 		}
 
