@@ -299,8 +299,7 @@ namespace Circuit
 
 		public static void interpPoint(CircuitPoint a, CircuitPoint b, CircuitPoint c, double f)
 		{
-			c.X = (int)Math.Floor(a.X * (1 - f) + b.X * f + .48);
-			c.Y = (int)Math.Floor(a.Y * (1 - f) + b.Y * f + .48);
+			interpPoint(a, b, c, f, 0);
 		}
 
 		/// <summary>

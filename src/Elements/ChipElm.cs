@@ -27,7 +27,7 @@ namespace Circuit.Elements
 		{
 			bits = 4;
 			if (needsBits())
-				bits = st.NextInt(DefaultBitCount);
+				bits = st.NextInt(bits);
 			SetupPins();
 			if (needsBits())
 			{
@@ -38,8 +38,6 @@ namespace Circuit.Elements
 				}
 			}
 		}
-
-		protected virtual int DefaultBitCount { get { return 4; } }
 
 		protected virtual bool needsBits() { return true; }
 
