@@ -3909,6 +3909,14 @@ namespace Circuit
             }
         }
 
+        /// <summary>
+        /// The heading of the circuit's settings: the circuit's name.
+        /// </summary>
+        public override string ToString()
+        {
+            return _repo.Name;
+        }
+
         public IEnumerable<EditInfo> EditValues
         {
             get

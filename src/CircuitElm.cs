@@ -591,8 +591,9 @@ namespace Circuit
 
 		protected void getBasicInfo(string[] arr)
 		{
-			arr[1] = "I = " + getCurrentText(getCurrent());
-			arr[2] = "Vd = " + getVoltageText(getVoltageDiff());
+			int sign = IsPolarityReversed ? -1 : 1;
+			arr[1] = "I = " + getCurrentText(sign * getCurrent());
+			arr[2] = "Vd = " + getVoltageText(sign * getVoltageDiff());
 		}
 
 		#endregion

@@ -150,6 +150,14 @@ namespace Circuit
             return null;
         }
 
+        /// <summary>
+        /// The heading of the scope's settings.
+        /// </summary>
+        public override string ToString()
+        {
+            return "Scope";
+        }
+
         public IEnumerable<EditInfo> EditValues
         {
             get
@@ -273,7 +281,7 @@ namespace Circuit
             //o 0 0 0 scopeStacked autoDecideTimeBase duration autoDecideValueRange minValue maxValue
 
             var sb = new StringBuilder();
-            sb.AppendFormat("o {0} {1} {2} {3} {4} {5} {6} {7} {8} {9}", 0, 0, 0, 0,
+            sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "o {0} {1} {2} {3} {4} {5} {6} {7} {8} {9}", 0, 0, 0, 0,
                 this.Stacked ? 1 : 0,
                 this.AutoDecideDuration ? 1 : 0,
                 this.DisplayDuration,

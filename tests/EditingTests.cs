@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Circuit;
@@ -304,6 +305,72 @@ namespace Circuit.Tests
 			TestView.Stroke (meter, 1, label.X + 1, label.Y + 1);
 			Assert.Equal (ScopeTrackRetentionPolicy.Deactivated, sim.ActiveScope.GetTrack (r, n).RetentionPolicy);
 			Assert.DoesNotContain ("E2.", sim.DumpCircuit ());
+		}
+
+		[Fact]
+		public void ReverseMeasurementPolarityNegatesTheMetersCurrentAndVoltage ()
+		{
+			var sim = Open (Loop.Replace ("40 5 0", "40 7.5 0").Replace ("0 1000", "0 3000"));
+			var meter = new Multimeter { DrawBackground = false, UpdateOnDraw = true, Element = TestCircuit.Elm (sim, 2) };
+			SettledCurrent (sim, meter.Element);
+			var g = new RecordingGraphics ();
+			Func<string, string> reading = label => {
+				g = new RecordingGraphics ();
+				meter.Draw (g);
+				var i = g.Strings.FindIndex (x => x.Text == label);
+				return g.Strings [i + 1].Text + " " + g.Strings [i + 2].Text;
+			};
+			Action tap = () => {
+				var button = g.Strings.Single (x => x.Text == "Reverse Measurement Polarity");
+				TestView.Stroke (meter, 1, button.X + 1, button.Y + 1);
+			};
+			Assert.Equal (("2.5 mA", "7.5 V"), (reading ("I"), reading ("Vd")));
+			tap ();
+			Assert.Equal (("-2.5 mA", "-7.5 V"), (reading ("I"), reading ("Vd")));
+			tap ();
+			Assert.Equal (("2.5 mA", "7.5 V"), (reading ("I"), reading ("Vd")));
+		}
+
+		[Fact]
+		public void TheInspectorOffersTheChipPickerAndAChoiceRebuildsTheChip ()
+		{
+			var sim = Open ("274 128 64 128 128 0 7400\n");
+			var chip = TestCircuit.Elm (sim, 0);
+			var pick = chip.GetEditValues (editMeterReadings: true).Single (e => e.Choice != null);
+			Assert.StartsWith ("7400 ", pick.Choice.SelectedItem);
+			pick.Choice.SelectedItem = pick.Choice.Single (x => x.StartsWith ("74163 "));
+			sim.SetEditValue (pick);
+			sim.EndEdit ();
+			Assert.EndsWith (" 74163", chip.dump ());
+			Assert.Equal (16, chip.getPostCount ());
+		}
+
+		[Fact]
+		public void TheScopesSettingsReadBackOnADecimalCommaPhone ()
+		{
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo ("de-DE");
+			try {
+				var sim = Open (Loop);
+				var scope = new Scope { AutoDecideDuration = false, DisplayDuration = 0.1, AutoDecideValueRange = false, ManualValueMin = -2.5, ManualValueMax = 7.5 };
+				sim.AddScope (scope);
+				scope.AddTrack (TestCircuit.Elm (sim, 2), 1, ScopeTrackRetentionPolicy.Permanent);
+				var back = new CirSim (new NoCircuitRepo ());
+				back.ReadDump (sim.DumpCircuit (), false);
+				var read = back.GetScopes ().Single ();
+				Assert.Equal ((0.1, -2.5, 7.5), (read.DisplayDuration, read.ManualValueMin, read.ManualValueMax));
+			} finally {
+				CultureInfo.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
+		public void TheSettingsHeadingsNameTheCircuitAndTheScope ()
+		{
+			var sim = Open (Loop);
+			sim.Repository.Name = "Divider";
+			Assert.Equal ("Divider", sim.ToString ());
+			Assert.Equal ("Scope", new Scope ().ToString ());
 		}
 
 		[Fact]

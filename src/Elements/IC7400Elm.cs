@@ -2099,12 +2099,12 @@ namespace Circuit.Elements
         #endregion
 
         /// <summary>
-        /// Edit field 2 is the chip picker. It lists every registered chip as "key description",
+        /// Edit field 0 is the chip picker. It lists every registered chip as "key description",
         /// sorted, and preselects the current chip.
         /// </summary>
         public override EditInfo getEditInfo(int n)
         {
-            if (n == 2)
+            if (n == 0)
             {
                 EditInfo ei = new EditInfo("IC");
                 ei.Choice = new Choice();
@@ -2133,7 +2133,7 @@ namespace Circuit.Elements
         /// </summary>
         public override void setEditValue(int n, EditInfo ei)
         {
-            if (n == 2)
+            if (n == 0)
             {
                 ei.NeedsNewDialog = true;
                 // The key is the text before the first space, which matches how ICEditName builds
