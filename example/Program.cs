@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -49,6 +50,8 @@ namespace Circuit.Example
 						break;
 					default:
 						seconds = double.Parse (args [i], inv);
+						if (seconds < 0)
+							throw new FormatException ();
 						break;
 					}
 				}
@@ -63,8 +66,21 @@ namespace Circuit.Example
 			var circuit = new CirSim (repo);
 			circuit.ReadDump (repo.CurrentRevisionDump, false);
 			circuit.Error += (s, e) => Console.WriteLine ("Simulation error: " + e.Message);
-			if (wavOut != null)
-				circuit.NewAudioPlayer = f => new WavAudioPlayer (f, wavOut);
+			if (wavOut != null) {
+				// One file per sounding part: out.wav, out-2.wav, ... A part that changes its rate
+				// stops its player first, so its new player takes the same file again.
+				var players = new List<WavAudioPlayer> ();
+				circuit.NewAudioPlayer = f => {
+					var n = players.FindIndex (p => !p.IsOpen);
+					if (n < 0) {
+						n = players.Count;
+						players.Add (null);
+					}
+					var file = n == 0 ? wavOut : Path.Combine (Path.GetDirectoryName (wavOut),
+						Path.GetFileNameWithoutExtension (wavOut) + "-" + (n + 1) + Path.GetExtension (wavOut));
+					return players [n] = new WavAudioPlayer (f, file);
+				};
+			}
 			if (wavIn != null)
 				circuit.NewAudioRecorder = f => new WavAudioRecorder (f, wavIn);
 			if (accel != null)

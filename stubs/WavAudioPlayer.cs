@@ -23,6 +23,14 @@ namespace Circuit.Stubs
 			WriteHeader();
 		}
 
+		/// <summary>
+		/// True until Stop closes the file.
+		/// </summary>
+		public bool IsOpen
+		{
+			get { return _writer != null; }
+		}
+
 		public override void EmitSample(CirSim circuit, double volts)
 		{
 			if (_writer == null)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Circuit;
+using Circuit.Example;
 using Xunit;
 
 namespace Circuit.Tests
@@ -45,6 +46,24 @@ namespace Circuit.Tests
 		static CircuitElm Named (CirSim sim, string name)
 		{
 			return sim.GetAllElements ().Single (e => e.Name == name);
+		}
+
+		[Fact]
+		public void StartWritesAWavFilePerSoundingPartAndRefusesANegativeRunTime ()
+		{
+			var dir = Directory.CreateTempSubdirectory ().FullName;
+			var one = Path.Combine (ExamplesDir (), "Speaker_Tone.txt");
+			// The speaker tone beside a buzzer on its own 5 V source
+			var two = Path.Combine (dir, "two.txt");
+			File.WriteAllText (two, File.ReadAllText (one) + "v 320 256 320 64 0 0 40 5 0 0 0.5\n280 320 64 448 64 0 1000\n" +
+				"w 448 64 448 256 0\nw 448 256 320 256 0\ng 320 256 320 288 0\n");
+			Assert.Equal (0, Program.Main (new[] { one, "0.1", "--wav-out", Path.Combine (dir, "one.wav") }));
+			Assert.Equal (0, Program.Main (new[] { two, "0.5", "--wav-out", Path.Combine (dir, "out.wav") }));
+			Assert.Equal (new[] { "one.wav", "out-2.wav", "out.wav", "two.txt" }, Directory.GetFiles (dir).Select (Path.GetFileName).OrderBy (x => x));
+			// 16-bit samples at the 4096 Hz step rate, for the half second that ran
+			foreach (var file in new[] { "out.wav", "out-2.wav" })
+				Assert.InRange (new FileInfo (Path.Combine (dir, file)).Length, 44 + 2 * 4096 * 0.3, 44 + 2 * 4096 * 0.8);
+			Assert.Equal (2, Program.Main (new[] { two, "-2" }));
 		}
 
 		[Fact]
