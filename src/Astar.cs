@@ -42,8 +42,8 @@ namespace Circuit
 		/// <summary>
 		/// Grid and half-grid points (step midpoints) inside non-wire bounding boxes.
 		/// </summary>
-		private HashSet<(int, int)> _insideElement;
-		private HashSet<(int, int)> _posts;
+		private HashSet<long> _insideElement;
+		private HashSet<long> _posts;
 
 		/// <summary>
 		/// Horizontal two-post elements by their y, vertical ones by their x.
@@ -91,17 +91,19 @@ namespace Circuit
 			var start = new State(from.X, from.Y, _initialDir);
 			var bestCost = new Dictionary<State, double>();
 			var parent = new Dictionary<State, State>();
-			var open = new PriorityQueue<State, (double, double)>();
+			var open = new List<OpenEntry>();
 
 			bestCost[start] = 0;
-			open.Enqueue(start, (Heuristic(from.X, from.Y), Heuristic(from.X, from.Y)));
+			Push(open, new OpenEntry(start, Heuristic(from.X, from.Y), Heuristic(from.X, from.Y)));
 
 			int expanded = 0;
-			while (open.TryDequeue(out var state, out var priority))
+			while (open.Count > 0)
 			{
+				OpenEntry entry = Pop(open);
+				State state = entry.State;
 				double g = bestCost[state];
 				// A stale queue entry: the state was reached more cheaply since
-				if (priority.Item1 > g + Heuristic(state.X, state.Y))
+				if (entry.F > g + Heuristic(state.X, state.Y))
 					continue;
 
 				if (state.X == to.X && state.Y == to.Y)
@@ -134,7 +136,7 @@ namespace Circuit
 					bestCost[next] = ng;
 					parent[next] = state;
 					double h = Heuristic(nx, ny);
-					open.Enqueue(next, (ng + h, h));
+					Push(open, new OpenEntry(next, ng + h, h));
 				}
 			}
 
@@ -172,6 +174,72 @@ namespace Circuit
 			{
 				return (X * 7919 + Y) * 8 + Dir + 2;
 			}
+		}
+
+		/// <summary>
+		/// An open state with its priority: the lowest F first, then the lowest H.
+		/// </summary>
+		private struct OpenEntry
+		{
+			public readonly State State;
+			public readonly double F;
+			public readonly double H;
+
+			public OpenEntry(State state, double f, double h)
+			{
+				State = state;
+				F = f;
+				H = h;
+			}
+
+			public bool Before(OpenEntry other)
+			{
+				return F < other.F || (F == other.F && H < other.H);
+			}
+		}
+
+		/// <summary>
+		/// Adds to the open set, a heap with four children per entry and its first entry at index 0.
+		/// </summary>
+		private static void Push(List<OpenEntry> heap, OpenEntry entry)
+		{
+			heap.Add(entry);
+			int i = heap.Count - 1;
+			while (i > 0 && entry.Before(heap[(i - 1) / 4]))
+			{
+				heap[i] = heap[(i - 1) / 4];
+				i = (i - 1) / 4;
+			}
+			heap[i] = entry;
+		}
+
+		private static OpenEntry Pop(List<OpenEntry> heap)
+		{
+			OpenEntry first = heap[0];
+			OpenEntry last = heap[heap.Count - 1];
+			heap.RemoveAt(heap.Count - 1);
+			int i = 0;
+			for (int c = 1; c < heap.Count; c = 4 * i + 1)
+			{
+				int min = c;
+				for (int k = c + 1; k < Math.Min(c + 4, heap.Count); k++)
+				{
+					if (heap[k].Before(heap[min]))
+						min = k;
+				}
+				if (!heap[min].Before(last))
+					break;
+				heap[i] = heap[min];
+				i = min;
+			}
+			if (heap.Count > 0)
+				heap[i] = last;
+			return first;
+		}
+
+		private static long Key(int x, int y)
+		{
+			return ((long)x << 32) | (uint)y;
 		}
 
 		private double Heuristic(int x, int y)
@@ -214,9 +282,9 @@ namespace Circuit
 					return false;
 				if (!_sim.PointInBounds(nx, ny))
 					return false;
-				if (_posts.Contains((nx, ny)) || _insideElement.Contains((nx, ny)))
+				if (_posts.Contains(Key(nx, ny)) || _insideElement.Contains(Key(nx, ny)))
 					return false;
-				if (!IsEnd(x, y) && _insideElement.Contains(((x + nx) / 2, (y + ny) / 2)))
+				if (!IsEnd(x, y) && _insideElement.Contains(Key((x + nx) / 2, (y + ny) / 2)))
 					return false;
 			}
 			return !RunsAlongElement(x, y, nx, ny, dir);
@@ -243,8 +311,8 @@ namespace Circuit
 
 		private void BuildObstacles()
 		{
-			_insideElement = new HashSet<(int, int)>();
-			_posts = new HashSet<(int, int)>();
+			_insideElement = new HashSet<long>();
+			_posts = new HashSet<long>();
 			_horizontal = new Dictionary<int, List<CircuitElm>>();
 			_vertical = new Dictionary<int, List<CircuitElm>>();
 
@@ -254,7 +322,7 @@ namespace Circuit
 				for (int i = 0; i < numPosts; i++)
 				{
 					var post = elm.getPost(i);
-					_posts.Add((post.X, post.Y));
+					_posts.Add(Key(post.X, post.Y));
 				}
 
 				if (numPosts == 2)
@@ -297,7 +365,7 @@ namespace Circuit
 			int j1 = FloorDiv(box.Bottom - 1 - _from.Y, _half);
 			for (int i = i0; i <= i1; i++)
 				for (int j = j0; j <= j1; j++)
-					_insideElement.Add((_from.X + i * _half, _from.Y + j * _half));
+					_insideElement.Add(Key(_from.X + i * _half, _from.Y + j * _half));
 		}
 
 		private static int FloorDiv(int a, int b)

@@ -34,6 +34,7 @@ namespace CrossGraphics.SilverlightGraphics
 		readonly ScaleTransform _scale = new ScaleTransform ();
 		SilverlightGraphics _graphics;
 		DispatcherTimer _timer;
+		bool _started;
 
 		CanvasTouch _touch;
 		int _tapCount;
@@ -76,6 +77,8 @@ namespace CrossGraphics.SilverlightGraphics
 			MouseMove += HandleMouseMove;
 			MouseLeftButtonUp += HandleMouseLeftButtonUp;
 			LostMouseCapture += HandleLostMouseCapture;
+			Loaded += HandleLoaded;
+			Unloaded += HandleUnloaded;
 		}
 
 		/// <summary>
@@ -95,9 +98,29 @@ namespace CrossGraphics.SilverlightGraphics
 			}
 			_timer.Interval = TimeSpan.FromSeconds (1.0 / MaxFps);
 			_timer.Start ();
+			_started = true;
 		}
 
 		public void Stop ()
+		{
+			_started = false;
+			if (_timer != null) {
+				_timer.Stop ();
+			}
+		}
+
+		void HandleLoaded (object sender, RoutedEventArgs e)
+		{
+			if (_started) {
+				_timer.Start ();
+			}
+		}
+
+		/// <summary>
+		/// A running timer would keep drawing, and keep the canvas and its page alive, after the
+		/// page is left.
+		/// </summary>
+		void HandleUnloaded (object sender, RoutedEventArgs e)
 		{
 			if (_timer != null) {
 				_timer.Stop ();
