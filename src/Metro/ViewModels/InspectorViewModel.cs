@@ -55,6 +55,8 @@ namespace Circuit.Metro.ViewModels
             foreach (var info in editable.EditValues) {
                 EditInfos.Add (new EditInfoViewModel (info));
             }
+            NotifyPropertyChanged ("HeadingText");
+            NotifyPropertyChanged ("MeterVisibilty");
         }
 
         /// <summary>
