@@ -71,7 +71,7 @@ namespace Circuit.Example
 				// stops its player first, so its new player takes the same file again.
 				var players = new List<WavAudioPlayer> ();
 				circuit.NewAudioPlayer = f => {
-					var n = players.FindIndex (p => !p.IsOpen);
+					var n = players.FindIndex (p => p.IsStopped);
 					if (n < 0) {
 						n = players.Count;
 						players.Add (null);

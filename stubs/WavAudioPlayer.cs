@@ -24,11 +24,11 @@ namespace Circuit.Stubs
 		}
 
 		/// <summary>
-		/// True until Stop closes the file.
+		/// True once Stop has closed the file, as on the phone's player.
 		/// </summary>
-		public bool IsOpen
+		public bool IsStopped
 		{
-			get { return _writer != null; }
+			get { return _writer == null; }
 		}
 
 		public override void EmitSample(CirSim circuit, double volts)
