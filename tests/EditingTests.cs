@@ -310,7 +310,7 @@ namespace Circuit.Tests
 		[Fact]
 		public void ReverseMeasurementPolarityNegatesTheMetersCurrentAndVoltage ()
 		{
-			var sim = Open (Loop.Replace ("40 5 0", "40 7.5 0").Replace ("0 1000", "0 3000"));
+			var sim = Open (Loop.Replace ("40 5 0", "40 7.5 0").Replace ("0 1000", "0 3000") + "p 128 128 224 128 0\n");
 			var meter = new Multimeter { DrawBackground = false, UpdateOnDraw = true, Element = TestCircuit.Elm (sim, 2) };
 			SettledCurrent (sim, meter.Element);
 			var g = new RecordingGraphics ();
@@ -329,6 +329,11 @@ namespace Circuit.Tests
 			Assert.Equal (("-2.5 mA", "-7.5 V"), (reading ("I"), reading ("Vd")));
 			tap ();
 			Assert.Equal (("2.5 mA", "7.5 V"), (reading ("I"), reading ("Vd")));
+
+			meter.Element = TestCircuit.Elm (sim, 5);
+			reading ("V");
+			tap ();
+			Assert.Equal ("-7.5 V", reading ("V"));
 		}
 
 		[Fact]
