@@ -589,11 +589,15 @@ namespace Circuit
 			return getUnitText(i, "A");
 		}
 
+		/// <summary>
+		/// -1 while the meter's Reverse Measurement Polarity is on, else 1; applied to the I and Vd lines shown.
+		/// </summary>
+		protected int MeasurementSign { get { return IsPolarityReversed ? -1 : 1; } }
+
 		protected void getBasicInfo(string[] arr)
 		{
-			int sign = IsPolarityReversed ? -1 : 1;
-			arr[1] = "I = " + getCurrentText(sign * getCurrent());
-			arr[2] = "Vd = " + getVoltageText(sign * getVoltageDiff());
+			arr[1] = "I = " + getCurrentText(MeasurementSign * getCurrent());
+			arr[2] = "Vd = " + getVoltageText(MeasurementSign * getVoltageDiff());
 		}
 
 		#endregion

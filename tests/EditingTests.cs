@@ -331,7 +331,7 @@ namespace Circuit.Tests
 			Assert.Equal (("2.5 mA", "7.5 V"), (reading ("I"), reading ("Vd")));
 
 			meter.Element = TestCircuit.Elm (sim, 5);
-			reading ("V");
+			Assert.Equal ("7.5 V", reading ("V"));
 			tap ();
 			Assert.Equal ("-7.5 V", reading ("V"));
 		}

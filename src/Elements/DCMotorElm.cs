@@ -270,13 +270,12 @@ namespace Circuit.Elements
 
 		public override void getInfo(string[] arr)
 		{
-			int sign = IsPolarityReversed ? -1 : 1;
 			arr[0] = "DC Motor";
 			arr[1] = "Kemf = " + getUnitText(_kphi, "");
 			arr[2] = "R = " + getUnitText(_resistance, "Ω");
-			arr[3] = "Vd = " + getVoltageText(sign * getScopeValue(3));
+			arr[3] = "Vd = " + getVoltageText(MeasurementSign * getScopeValue(3));
 			arr[4] = "EMF = " + getVoltageText(getScopeValue(4));
-			arr[5] = "I = " + getCurrentText(sign * getScopeValue(5));
+			arr[5] = "I = " + getCurrentText(MeasurementSign * getScopeValue(5));
 			arr[6] = "Torque = " + getUnitText(getScopeValue(6), "Nm");
 			arr[7] = "Speed = " + getUnitText(getScopeValue(7), "RPM");
 			arr[8] = "P = " + getUnitText(getScopeValue(8), "W");

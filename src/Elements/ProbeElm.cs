@@ -40,7 +40,7 @@ namespace Circuit.Elements
 		public override void getInfo(string[] arr)
 		{
 			arr[0] = "Voltmeter";
-			arr[1] = "V = " + getVoltageText((IsPolarityReversed ? -1 : 1) * getVoltageDiff());
+			arr[1] = "V = " + getVoltageText(MeasurementSign * getVoltageDiff());
 		}
 
 		public override bool CanScope(int n) { return n == 1; }

@@ -85,7 +85,7 @@ namespace Circuit.Elements
 		public override void getInfo(string[] arr)
 		{
 			arr[0] = "Wire";
-			arr[1] = "I = " + getCurrentText((IsPolarityReversed ? -1 : 1) * current);
+			arr[1] = "I = " + getCurrentText(MeasurementSign * current);
 			arr[2] = "V = " + getVoltageText(volts[0]);
 		}
 
