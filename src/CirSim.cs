@@ -2099,7 +2099,7 @@ namespace Circuit
             double wallTime = (endMillis - _startMillis) / 1000.0;
             // Per-step cost is sampled only on heavy frames with more than 30 steps. Smoothing
             // example: old 1e-4 s and new 2e-4 s give 1.2e-4 s.
-            if (wallTime > 0.5 || iterations * SimTime > 0.25)
+            if (wallTime > 0.5 || iterations * SimTimeStep > 0.25)
             {
                 if (iterations > 30)
                 {

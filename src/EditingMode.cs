@@ -342,7 +342,8 @@ namespace Circuit
 
             if (t != null)
             {
-                // The overlay is hidden whether or not a move happened.
+                // The overlay is hidden whether or not a move happened, and the next drag makes a
+                // new one.
                 if (_moveContainer != null && !MoveInRealTime)
                 {
                     HideContainer(_moveContainer);
@@ -387,6 +388,7 @@ namespace Circuit
                     }
                 }
 
+                _moveContainer = null;
                 _movedPoint = false;
                 _selElmTouchHandle = IntPtr.Zero;
                 _hit = null;

@@ -80,7 +80,7 @@ namespace Circuit {
 		/// </summary>
 		public DateTime Time { get; set; }
 		/// <summary>
-		/// True iff this is the selected item.
+		/// True for the revisions up to the current one, false for the redo tail.
 		/// </summary>
 		public bool IsActive { get; set; }
 		/// <summary>
@@ -304,8 +304,9 @@ namespace Circuit {
 
 		public IEnumerable<RevisionHistoryItem> GetUndoHistory (int maxItems)
 		{
-			// Lazy: reads _history when enumerated, newest first, at most maxItems.
-			return _history.OrderByDescending (h => h.Time).Select<Item, RevisionHistoryItem> (h => h).Take (maxItems);
+			// Lazy: reads _history when enumerated, newest first, at most maxItems. Revisions up to
+			// the current one are active, and later ones form the redo tail.
+			return _history.Select<Item, RevisionHistoryItem> ((h, i) => { h.IsActive = i <= _currentItemIndex; return h; }).OrderByDescending (h => h.Time).Take (maxItems);
 		}
 
 		public bool CanUndo {

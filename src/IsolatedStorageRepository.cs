@@ -50,7 +50,7 @@ namespace Circuit
                     else if (part.StartsWith("title="))
                         Title = Uri.UnescapeDataString(part.Substring(6));
                     else if (part.StartsWith("time="))
-                        Time = DateTime.Parse(part.Substring(5));
+                        Time = DateTime.Parse(part.Substring(5), CultureInfo.InvariantCulture);
                 }
             }
 
@@ -367,12 +367,13 @@ namespace Circuit
         }
 
         /// <summary>
-        /// Revisions up to the current index are marked active, and later ones form the redo tail.
-        /// IsActive is set as each item is enumerated.
+        /// The newest maxItems revisions, oldest first. Revisions up to the current index are
+        /// marked active, and later ones form the redo tail. IsActive is set as each item is
+        /// enumerated.
         /// </summary>
         public IEnumerable<RevisionHistoryItem> GetUndoHistory(int maxItems)
         {
-            for (int i = 0; i < _revisions.Count; i++)
+            for (int i = Math.Max(0, _revisions.Count - maxItems); i < _revisions.Count; i++)
             {
                 var r = _revisions[i];
                 r.IsActive = i <= _currentRevisionIndex;

@@ -187,8 +187,10 @@ namespace Circuit
 					c.FillRoundedRect (new RectangleF (0, 0, f.Width, f.Height), 10);
 				}
 
-				if (Element == null)
+				if (Element == null) {
+					_hitRegions = null;
 					return;
+				}
 
 				c.SetFont (ValFont);
 				var metrics = c.GetFontMetrics ();

@@ -155,7 +155,7 @@ namespace Circuit
 
 		public override int GetHashCode()
 		{
-			return Name.GetHashCode() + Type.GetHashCode() + Properties.GetHashCode();
+			return Name.GetHashCode() + Type.GetHashCode() + Properties.Count;
 		}
 	}
 }

@@ -34,7 +34,7 @@ namespace Circuit
 
 		public override int GetHashCode()
 		{
-			return Element.GetHashCode() + Post.GetHashCode();
+			return (Element == null ? 0 : Element.GetHashCode()) + Post.GetHashCode();
 		}
 
 		public override string ToString()

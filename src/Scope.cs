@@ -1018,7 +1018,7 @@ namespace Circuit
                 var totHeight = tracks.Length + 1;
                 valuesHeight = totHeight * _valueHeight;
                 _valsRect = new RectangleF(frame.Left, frame.Bottom - valuesHeight, frame.Width, valuesHeight);
-                DrawValues(graphics, _valsRect);
+                DrawValues(graphics, _valsRect, tracks);
             }
 
             // 33 px is left under the graph for the time bar and the record button drawn there.
@@ -1054,11 +1054,10 @@ namespace Circuit
                 if (!_autoDecidedDuration)
                 {
                     double? maxfreq = null;
-                    // maxfreq ends as the frequency of the last track with a positive frequency in
-                    // list order, not the largest one.
+                    // maxfreq ends as the largest positive frequency of the tracks.
                     foreach (ScopeTrack track in tracks)
                     {
-                        if (track.Frequency > 0)
+                        if (track.Frequency > 0 && (maxfreq == null || track.Frequency > maxfreq))
                         {
                             maxfreq = track.Frequency;
                         }
@@ -1260,7 +1259,7 @@ namespace Circuit
 
         private const float ValueLabelWidth = 64;
 
-        private void DrawValues(IGraphics g, RectangleF frame)
+        private void DrawValues(IGraphics g, RectangleF frame, ScopeTrack[] tracks)
         {
             const float headerw = 12;
             var top = frame.Top;
@@ -1270,9 +1269,9 @@ namespace Circuit
 
             float numw = ValueLabelWidth;
 
-            if (this._tracks.Count > 0)
+            if (tracks.Length > 0)
             {
-                foreach (var item in this._tracks)
+                foreach (var item in tracks)
                 {
                     // The name column is at least 64 px, or widened to the longest track label
                     // plus 8 px.
@@ -1286,7 +1285,7 @@ namespace Circuit
 
                 top += _valueHeight;
 
-                foreach (var item in this._tracks)
+                foreach (var item in tracks)
                 {
                     var valFra = new RectangleF(fra.X, top, frame.Width, _valueHeight);
                     this.DrawValuesForTrack(g, valFra, numw, item);

@@ -104,6 +104,16 @@ namespace Circuit.Tests
 			TestView.Stroke (editor, 1, 600, 600, 610, 595, 620, 590);
 			Assert.Equal (new System.Drawing.PointF (20, -10), view.Panned);
 			Assert.Equal (dump, sim.DumpCircuit ());
+
+			// Editing mode moves an overlay: a nudge within the grid cell shows one, and the next
+			// drag shows a new one.
+			var editing = new EditingMode (view);
+			var shown = 0;
+			editing.ShowContainer += c => shown++;
+			TestView.Stroke (sim, editing, 176, 192, 178, 193);
+			TestView.Stroke (sim, editing, 176, 192, 176, 260);
+			Assert.Equal (2, shown);
+			Assert.Equal (new[] { 128, 256, 288, 256 }, new[] { r.x, r.y, r.x2, r.y2 });
 		}
 
 		[Fact]

@@ -178,7 +178,7 @@ namespace Circuit.Tests
 		}
 
 		[Fact]
-		public void Chips7400And74163WorkThroughTheirPins ()
+		public void Chips7400And74163And74595WorkThroughTheirPins ()
 		{
 			// 7400: VCC at (256, 64), GND at (128, 256); inputs 1A 1B high, 2A high, 4B high.
 			var sim = TestCircuit.Load ("274 128 64 128 128 0 7400\n" + Rail (256, 64, 5) + Rail (128, 256, 0) +
@@ -193,6 +193,34 @@ namespace Circuit.Tests
 			RunRises (sim, 2, 0, 5);
 			// QD QC QB QA
 			Assert.Equal ("0101", Bits (sim, 0, 10, 11, 12, 13));
+			// A reset (pause and resume) with the clock low starts the count again from 0.
+			while (High (sim, 2, 0))
+				Step (sim);
+			sim.IsPaused = true;
+			sim.IsPaused = false;
+			RunRises (sim, 2, 0, 2);
+			Assert.Equal ("0010", Bits (sim, 0, 10, 11, 12, 13));
+
+			// 74595: Q0 (256, 96), DS (256, 128), OE (256, 160), STCP and SHCP on one clock, MR
+			// (256, 256); OE and MR come through switches from 5 V rails, and read low when open.
+			sim = TestCircuit.Load ("274 128 64 128 128 0 74595\n" + Rail (256, 64, 5) + Rail (128, 288, 0) + Rail (256, 128, 5) +
+				Rail (256, 192, 64, true) + Rail (256, 224, 64, true) + "s 256 160 320 160 0 1\n" + Rail (352, 160, 5) +
+				"w 320 160 352 160 0\ns 256 256 320 256 0 0\n" + Rail (352, 256, 5) + "w 320 256 352 256 0\n");
+			RunRises (sim, 4, 0, 1);
+			Assert.Equal ("1", Bits (sim, 0, 14));
+			// OE high while MR is low leaves the outputs floating; OE low and MR high again drive them.
+			var oe = (Circuit.Elements.SwitchElm)TestCircuit.Elm (sim, 6);
+			var mr = (Circuit.Elements.SwitchElm)TestCircuit.Elm (sim, 9);
+			oe.toggle (null);
+			mr.toggle (null);
+			sim.SetNeedsAnalysis ();
+			RunRises (sim, 4, 0, 1);
+			Assert.Equal ("0", Bits (sim, 0, 14));
+			oe.toggle (null);
+			mr.toggle (null);
+			sim.SetNeedsAnalysis ();
+			RunRises (sim, 4, 0, 1);
+			Assert.Equal ("1", Bits (sim, 0, 14));
 		}
 
 		[Fact]

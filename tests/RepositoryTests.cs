@@ -54,6 +54,7 @@ namespace Circuit.Tests
 			repo.Save ("four", "2", "4");
 			Assert.False (repo.CanRedo);
 			Assert.Equal (new[] { "2", "1", "1", "2" }, new[] { repo.Undo (), repo.Undo (), repo.Undo (), repo.Redo () });
+			Assert.Equal (new[] { "four" }, repo.GetUndoHistory (10).Where (h => !h.IsActive).Select (h => h.Title));
 
 			var orig = new NoCircuitRepo { Name = "n", Folder = "Home" };
 			orig.Save ("x", "", "dump");

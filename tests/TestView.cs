@@ -39,6 +39,19 @@ namespace Circuit.Tests
 		/// </summary>
 		public static void Stroke (GraphicsCanvasDelegate canvas, int tapCount, params float[] xy)
 		{
+			Stroke (t => canvas.TouchesBegan (t), t => canvas.TouchesMoved (t), t => canvas.TouchesEnded (t), tapCount, xy);
+		}
+
+		/// <summary>
+		/// The same stroke handed straight to an interaction mode, as CircuitEditor hands it on.
+		/// </summary>
+		public static void Stroke (CirSim sim, InteractionMode mode, params float[] xy)
+		{
+			Stroke (t => mode.TouchesBegan (sim, t), t => mode.TouchesMoved (sim, t), t => mode.TouchesEnded (sim, t), 1, xy);
+		}
+
+		static void Stroke (Action<CanvasTouch[]> began, Action<CanvasTouch[]> moved, Action<CanvasTouch[]> ended, int tapCount, float[] xy)
+		{
 			CanvasTouch t = null;
 			for (int i = 0; i < xy.Length; i += 2) {
 				var p = new PointF (xy [i], xy [i + 1]);
@@ -46,11 +59,11 @@ namespace Circuit.Tests
 				t = new CanvasTouch { Handle = (IntPtr)1, TapCount = tapCount, CanvasLocation = p,
 					CanvasPreviousLocation = prev, SuperCanvasLocation = p, SuperCanvasPreviousLocation = prev };
 				if (i == 0)
-					canvas.TouchesBegan (new[] { t });
+					began (new[] { t });
 				else
-					canvas.TouchesMoved (new[] { t });
+					moved (new[] { t });
 			}
-			canvas.TouchesEnded (new[] { t });
+			ended (new[] { t });
 		}
 	}
 

@@ -112,7 +112,7 @@ namespace Circuit.Elements
 			draw2Leads(g);
 			setVoltageColor(g, (volts[0] + volts[1]) / 2);
 			var center = interpPoint(lead1, lead2, 0.5);
-			g.DrawOval(center.X - circleRadius, center.Y - circleRadius, circleRadius * 2, circleRadius * 2, 3 * circleRadius);
+			g.DrawOval(center.X - circleRadius, center.Y - circleRadius, circleRadius * 2, circleRadius * 2, 3);
 			if (Circuit.ShowValues)
 				drawValues(g, "", 16);
 			doDots(g);

@@ -218,10 +218,11 @@ namespace Circuit.Elements
                     break;
                 }
                 Pin p = pins[i];
-                if (p != null && p.output)
+                if (p != null && p.output && !_sourcesPending)
                 {
                     // Only pins that are still outputs after Execute are driven. A pin the chip
-                    // switched to an input in this step gets no source update.
+                    // switched to an input in this step gets no source update, and after a pin
+                    // became an output none is driven until the analysis gives it a source.
                     Circuit.updateVoltageSource(0, nodes[i], p.voltSource, p.value ? vOut : 0);
                 }
             }
@@ -249,6 +250,7 @@ namespace Circuit.Elements
                         if (t == null) return;
                         c += t.output ? 1 : 0;
                     }
+                    _sourcesPending |= c > _numVoltSources;
                     _numVoltSources = c;
                     // The solver's matrix depends on how many voltage sources exist, so changing
                     // an output to Hi-Z needs a full re-analysis rather than a source update.
@@ -260,6 +262,12 @@ namespace Circuit.Elements
         public override int getVoltageSourceCount()
         {
             return _numVoltSources;
+        }
+
+        public override void stamp()
+        {
+            _sourcesPending = false;
+            base.stamp();
         }
 
         public override int getPostCount()
@@ -1441,6 +1449,13 @@ namespace Circuit.Elements
                 _lastCp2 = pins[12].value;
             }
 
+            public override void Reset()
+            {
+                base.Reset();
+                _count1 = _count2 = 0;
+                _lastCp1 = _lastCp2 = false;
+            }
+
             private int _count1;
             private int _count2;
             private bool _lastCp1;
@@ -1578,6 +1593,18 @@ namespace Circuit.Elements
                     NeedsAnalysis |= pins[14].output;
                     pins[14].output = false;
                     pins[14].value = false;
+                }
+                // With OE low again, the parallel outputs drive the latch once more.
+                if (!oeNeg && !pins[14].output)
+                {
+                    for (int i = 0; i <= 6; i++)
+                    {
+                        pins[i].output = true;
+                        pins[i].value = _q[i + 1];
+                    }
+                    pins[14].output = true;
+                    pins[14].value = _q[0];
+                    NeedsAnalysis = true;
                 }
 
                 // Shift only with OE low and MR high. The loop runs from the top down so each
@@ -1922,6 +1949,13 @@ namespace Circuit.Elements
                 _lastCp = cp;
             }
 
+            public override void Reset()
+            {
+                base.Reset();
+                _count = 0;
+                _lastCp = false;
+            }
+
             private bool _lastCp;
             private int _count;
         }
@@ -1965,6 +1999,16 @@ namespace Circuit.Elements
             private bool _lastCp1;
             private bool _lastCp2;
             private bool[] _q = new bool[8];
+
+            public override void Reset()
+            {
+                base.Reset();
+                for (int i = 0; i != 8; i++)
+                {
+                    _q[i] = false;
+                }
+                _lastCp1 = _lastCp2 = false;
+            }
 
             public override void Execute(Pin[] pins)
             {
@@ -2025,6 +2069,12 @@ namespace Circuit.Elements
         private class IC74175 : IC
         {
             private bool _lastCp;
+
+            public override void Reset()
+            {
+                base.Reset();
+                _lastCp = false;
+            }
 
             public override string Description
             {
@@ -2171,6 +2221,7 @@ namespace Circuit.Elements
         /// directions.
         /// </summary>
         private int _numVoltSources;
+        private bool _sourcesPending;
         /// <summary>
         /// The number of posts, fixed when the pins are created. doStep handles only this many
         /// pins.

@@ -72,6 +72,8 @@ namespace Circuit.Metro
 			// Notify the user
 			//
 			string msg = string.Format ("An image of the circuit is now saved as \"{0}\" in the \"{1}\" album in the Pictures app.", pic.Name, pic.Album);
+			ms.Dispose ();
+			stream.Dispose ();
 			MessageBox.Show (msg, "Success!", MessageBoxButton.OK);
 		}
 

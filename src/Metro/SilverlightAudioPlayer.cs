@@ -185,11 +185,12 @@ namespace Circuit.Metro
 				// If the pipeline is already waiting on GetSampleAsync, the oldest queued buffer
 				// is handed over now. Otherwise this buffer waits for the next request. Taking the
 				// oldest first keeps timestamps in order.
-				bool reportCompletedBuffer=_waitingForCompletedBuffer;
+				bool reportCompletedBuffer;
 
 				Buffer buffer=null;
 				lock (_buffersLock)
 				{
+					reportCompletedBuffer=_waitingForCompletedBuffer;
 					_buffers.Add(b);
 					if (reportCompletedBuffer)
 					{
@@ -236,13 +237,16 @@ namespace Circuit.Metro
 					{
 						_buffers.RemoveAt(0);
 					}
+					else
+					{
+						// With nothing queued, the request stays open. AddCompletedBuffer answers
+						// it once the next buffer fills.
+						_waitingForCompletedBuffer=true;
+					}
 				}
 
 				if (b==null)
 				{
-					// With nothing queued, the request stays open. AddCompletedBuffer answers it
-					// once the next buffer fills.
-					_waitingForCompletedBuffer=true;
 					ReportGetSampleProgress(0);
 				}
 				else

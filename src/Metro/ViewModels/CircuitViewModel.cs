@@ -79,7 +79,7 @@ namespace Circuit.Metro.ViewModels
                 if (sim == null)
                 {
                     sim = new CirSim(_repo ?? (ICircuitRepository)new NoCircuitRepo());
-                    sim.ReadDump(Repository.CurrentRevisionDump, false);
+                    sim.ReadDump(sim.Repository.CurrentRevisionDump, false);
                     sim.Update(true);
                 }
 
@@ -144,7 +144,7 @@ namespace Circuit.Metro.ViewModels
         {
             int thumbSize = 173;
             var iso = IsolatedStorageFile.GetUserStoreForApplication();
-            if (iso.FileExists(Repository.ThumbnailPath))
+            if (_repo != null && iso.FileExists(Repository.ThumbnailPath))
             {
                 try
                 {
