@@ -356,7 +356,6 @@ namespace Circuit
                         // The overlay's pixel offset is snapped to the grid and applied to the
                         // circuit once.
                         circuit.MoveSelected(circuit.SnapGrid(_moveContainer.Translation.X), circuit.SnapGrid(_moveContainer.Translation.Y));
-                        _moveContainer = null;
                     }
 
                     var selElms = circuit.GetSelectedElements();
