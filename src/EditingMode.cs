@@ -182,8 +182,8 @@ namespace Circuit
 
         public override void TouchesMoved(CirSim circuit, CanvasTouch[] touches)
         {
-            var t = touches.FirstOrDefault(x => (IntPtr)x.Handle == _selElmTouchHandle);
-            var sa = touches.FirstOrDefault(x => (IntPtr)x.Handle == _selAreaTouchHandle);
+            var t = touches.FirstOrDefault(x => x.Handle == _selElmTouchHandle);
+            var sa = touches.FirstOrDefault(x => x.Handle == _selAreaTouchHandle);
 
 
             if (t != null && _hit != null)
@@ -337,8 +337,8 @@ namespace Circuit
         public override bool TouchesEnded(CirSim circuit, CanvasTouch[] touches)
         {
 
-            var t = touches.FirstOrDefault(x => (IntPtr)x.Handle == _selElmTouchHandle);
-            var sa = touches.FirstOrDefault(x => (IntPtr)x.Handle == _selAreaTouchHandle);
+            var t = touches.FirstOrDefault(x => x.Handle == _selElmTouchHandle);
+            var sa = touches.FirstOrDefault(x => x.Handle == _selAreaTouchHandle);
 
             if (t != null)
             {
