@@ -149,7 +149,7 @@ namespace Circuit
             if (!_wiring) return;
 
             var redraw = false;
-            var t = touches.FirstOrDefault(x => (IntPtr)x.Handle == _wiringTouch);
+            var t = touches.FirstOrDefault(x => x.Handle == _wiringTouch);
             if (t == null) return;
 
             var point = t.CanvasLocation;
@@ -171,7 +171,7 @@ namespace Circuit
             if (!_wiring) return ret;
             if (_wiringTouch == IntPtr.Zero) return ret;
 
-            var t = touches.FirstOrDefault(x => (IntPtr)x.Handle == _wiringTouch);
+            var t = touches.FirstOrDefault(x => x.Handle == _wiringTouch);
             if (t == null) return ret;
 
 
@@ -357,7 +357,7 @@ namespace Circuit
                 
                 var reticle = (float)(0.666 * pointsPerInch);
                 // The grid-cell span of the reticle is rounded and is never less than one cell.
-                var ss = (int)(((float)reticle / circuit.GridSize / 2) + 0.5f);
+                var ss = (int)((reticle / circuit.GridSize / 2) + 0.5f);
                 if (ss < 1) ss = 1;
                 var cs = ss * circuit.GridSize;
 
