@@ -36,11 +36,11 @@ namespace Circuit
         public override bool DelaysContentTouches { get { return false; } }
 
         /// <summary>
-        /// Returns true when the stroke changed. The point nn is rejected if it repeats a point
+        /// Returns true when the stroke changed. endPoint is rejected if it repeats a point
         /// already in the stroke, if the new segment overlaps an earlier one, or if it crosses an
         /// element.
         /// </summary>
-        protected virtual bool OnEndPointMoved(CirSim circuit, CircuitPoint nn)
+        protected virtual bool OnEndPointMoved(CirSim circuit, CircuitPoint endPoint)
         {
             bool addedWirePoint = false;
             var stroke = _strokes[_strokes.Count - 1];
@@ -50,7 +50,7 @@ namespace Circuit
             for (int i = 0; i < stroke.Points.Count && !overlapsPoint; i++)
             {
                 var wp = stroke.Points[i];
-                if (nn.X == wp.X && nn.Y == wp.Y)
+                if (endPoint.X == wp.X && endPoint.Y == wp.Y)
                 {
                     overlapsPoint = true;
                 }
@@ -60,7 +60,7 @@ namespace Circuit
             if (!overlapsPoint && (stroke.Points.Count > 1))
             {
                 var op1 = stroke.Points[wc];
-                var op2 = nn;
+                var op2 = endPoint;
 
                 for (int i = 0; i < stroke.Points.Count - 1 && !overlapsPoint; i++)
                 {
@@ -75,7 +75,7 @@ namespace Circuit
             {
                 overlapsPoint = circuit.LineSegmentOverlapsElement(
                     stroke.Points[wc],
-                    nn);
+                    endPoint);
             }
 
             if (!overlapsPoint)
@@ -86,8 +86,8 @@ namespace Circuit
                     int hx = stroke.Points[wc].X - stroke.Points[wc - 1].X;
                     int hy = stroke.Points[wc].Y - stroke.Points[wc - 1].Y;
 
-                    int vx = nn.X - stroke.Points[wc].X;
-                    int vy = nn.Y - stroke.Points[wc].Y;
+                    int vx = endPoint.X - stroke.Points[wc].X;
+                    int vy = endPoint.Y - stroke.Points[wc].Y;
 
 
                     var angle1 = Math.Atan2(hy, hx);
@@ -100,13 +100,13 @@ namespace Circuit
                     {
                         addedWirePoint = true;
                         addOld = false;
-                        stroke.Points[wc] = nn;
+                        stroke.Points[wc] = endPoint;
                     }
                 }
 
                 if (addOld)
                 {
-                    stroke.Points.Add(nn);
+                    stroke.Points.Add(endPoint);
                     addedWirePoint = true;
                 }
             }
@@ -153,10 +153,10 @@ namespace Circuit
             if (t == null) return;
 
             var point = t.CanvasLocation;
-            var nn = circuit.Snap(point);
+            var endPoint = circuit.Snap(point);
 
 
-            redraw = redraw || OnEndPointMoved(circuit, nn);
+            redraw = redraw || OnEndPointMoved(circuit, endPoint);
 
             if (redraw)
             {
@@ -286,9 +286,9 @@ namespace Circuit
         {
         }
 
-        protected override bool OnEndPointMoved(CirSim circuit, CircuitPoint nn)
+        protected override bool OnEndPointMoved(CirSim circuit, CircuitPoint endPoint)
         {
-            var result = base.OnEndPointMoved(circuit, nn);
+            var result = base.OnEndPointMoved(circuit, endPoint);
 
             if (_strokes.Count > 0 && _strokes[0].Points.Count > 1)
             {
