@@ -295,7 +295,7 @@ namespace Circuit
                 var path = _strokes[0].Points;
                 // Routing runs only when the path changes, and the previous preview is deleted
                 // first.
-                if (DifferentThenLastAutoRoute(path))
+                if (DifferentThanLastAutoRoute(path))
                 {
                     _lastAutoRoute = new List<CircuitPoint>(path);
                     _lastPoint = _lastAutoRoute.LastOrDefault();
@@ -317,7 +317,7 @@ namespace Circuit
             return result;
         }
 
-        protected bool DifferentThenLastAutoRoute(List<CircuitPoint> path)
+        protected bool DifferentThanLastAutoRoute(List<CircuitPoint> path)
         {
             if (_lastAutoRoute == null) return true;
             if (_lastAutoRoute.Count != path.Count) return true;
