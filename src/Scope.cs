@@ -762,7 +762,7 @@ namespace Circuit
 
                 foreach (ScopeTrack track in _tracks)
                 {
-                    if (((object)track) != ((object)forTrack) && 0 <= track.ColorIndex && track.ColorIndex < numColors)
+                    if (track != forTrack && 0 <= track.ColorIndex && track.ColorIndex < numColors)
                     {
                         used[track.ColorIndex] = true;
                     }
@@ -1173,8 +1173,7 @@ namespace Circuit
                     // scale. It is blended toward the lane height by the same amount as the
                     // rectangle.
                     var vhh = (graphRect.Height / vd * vw);
-                    float cf = ch;
-                    var cff = Blend(vhh, (double)cf, stackAmount);
+                    var cff = Blend(vhh, ch, stackAmount);
 
                     var vwf = (grect.Height / cff * vw);
 
