@@ -622,8 +622,7 @@ namespace Circuit
             // This uses the same 16 px gap and lane height as Draw, plus one gap: the distance
             // from one stacked lane to the next.
             float ch = (frame.Height - sep * (_tracks.Count-1)) / _tracks.Count;
-            var r = ch + sep;
-            return r;
+            return ch + sep;
         }
 
         /// <summary>
@@ -792,8 +791,7 @@ namespace Circuit
         public bool InPauseButton(CanvasTouch[] touches)
         {
             var t = touches[0];
-            var bt = recordButton.Frame.Contains(t.CanvasLocation);
-            return bt;
+            return recordButton.Frame.Contains(t.CanvasLocation);
         }
 
         public override void TouchesBegan(CanvasTouch[] touches)
@@ -1436,14 +1434,12 @@ namespace Circuit
         /// </summary>
         private static float Blend(float f, float t, double alpha)
         {
-            float n = (float)((1.0 - alpha) * f + alpha * t);
-            return n;
+            return (float)((1.0 - alpha) * f + alpha * t);
         }
 
         private static double Blend(double f, double t, double alpha)
         {
-            var n = ((1.0 - alpha) * f + alpha * t);
-            return n;
+            return (1.0 - alpha) * f + alpha * t;
         }
 
         private static RectangleF Blend(RectangleF f, RectangleF t, double alpha)
