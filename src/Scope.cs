@@ -215,13 +215,13 @@ namespace Circuit
         public void SetEditValue(EditInfo ei)
         {
             CirSim cir = Circuits.FirstOrDefault();
-            bool canCir = false;
+            bool beganEdit = false;
             // Changes are wrapped in an edit on the first related circuit, only if it is not
             // already editing, so nested edits aren't opened.
             if (cir != null && !cir.IsEditing)
             {
                 cir.BeginEdit("Edit Scope Settings");
-                canCir = true;
+                beganEdit = true;
             }
 
             if (ei.ValueIndex == 0)
@@ -266,7 +266,7 @@ namespace Circuit
                 ManualValueMax = ei.Value;
             }
 
-            if (canCir)
+            if (beganEdit)
             {
                 cir.EndEdit();
             }
