@@ -359,8 +359,8 @@ namespace Circuit
                 // hasMoreTokens before reading each color.
                 while (st.hasMoreTokens())
                 {
-                    var idx_unescaped = Uri.UnescapeDataString(chStr);
-                    dump_expressions.Add(idx_unescaped);
+                    var expression = Uri.UnescapeDataString(chStr);
+                    dump_expressions.Add(expression);
 
                     var colorIdx = st.nextInt();
                     dump_colors.Add(colorIdx);
