@@ -1592,7 +1592,7 @@ namespace Circuit
             }
         }
 
-        public void WriteCsv(System.IO.TextWriter output, string fieldDelimeter)
+        public void WriteCsv(System.IO.TextWriter output, string fieldDelimiter)
         {
             var oldpaused = this.Paused;
             try
@@ -1612,7 +1612,7 @@ namespace Circuit
                 output.Write("\"Time\"");
                 foreach (var track in tracks)
                 {
-                    output.Write(fieldDelimeter);
+                    output.Write(fieldDelimiter);
                     output.Write("\"");
                     output.Write(track.Expression.Title);
                     output.Write("\"");
@@ -1630,7 +1630,7 @@ namespace Circuit
                     output.Write((this._times.Hist(i) - t0).ToString(useCulture));
                     foreach (var track in tracks)
                     {
-                        output.Write(fieldDelimeter);
+                        output.Write(fieldDelimiter);
                         output.Write(track.Values.Hist(i).ToString(useCulture));
                     }
                     output.WriteLine();
