@@ -1324,10 +1324,10 @@ namespace Circuit
             // Width decides how many extra columns follow RMS, P-P and Freq: 4 above 480 px, 1
             // above 320 px, otherwise none. This must stay the same as in DrawValuesForTrack, or
             // headings and values would misalign.
-            int numComx = (frame.Width > 480) ? 4 : ((frame.Width > 320) ? 1 : 0);
+            int numColumns = (frame.Width > 480) ? 4 : ((frame.Width > 320) ? 1 : 0);
 
             var namew = frame.Width - numberWidth;
-            var colw = namew / (3 + numComx);
+            var colw = namew / (3 + numColumns);
 
             var left = frame.Left + numberWidth;
 
@@ -1337,22 +1337,22 @@ namespace Circuit
             g.DrawString("P-P", left + colw, top);
             g.DrawString("Freq", left + 2 * colw, top);
 
-            if (numComx >= 1)
+            if (numColumns >= 1)
             {
                 g.DrawString("Val", left + 3 * colw, top);
             }
 
-            if (numComx >= 2)
+            if (numColumns >= 2)
             {
                 g.DrawString("Min", left + 4 * colw, top);
             }
 
-            if (numComx >= 3)
+            if (numColumns >= 3)
             {
                 g.DrawString("Max", left + 5 * colw, top);
             }
 
-            if (numComx >= 4)
+            if (numColumns >= 4)
             {
                 g.DrawString("Avg", left + 6 * colw, top);
             }
