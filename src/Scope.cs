@@ -821,12 +821,12 @@ namespace Circuit
         private double _panStartOffset = 0;
         public override bool TouchesMoved(CanvasTouch[] touches)
         {
-            var h = false;
+            var handled = false;
             if (touches.Length < 1)
-                return h;
+                return handled;
 
             if (_lastTimeGraph == null)
-                return h;
+                return handled;
 
             var t0 = touches[0];
 
@@ -881,7 +881,7 @@ namespace Circuit
 
                 SetNeedsDisplay();
 
-                h = true;
+                handled = true;
             }
             else if (_panning || tovertime)
             {
@@ -902,7 +902,7 @@ namespace Circuit
 
                 SetNeedsDisplay();
 
-                h = true;
+                handled = true;
             }
             else if (Paused)
             {
@@ -918,10 +918,10 @@ namespace Circuit
                 }
 
                 SetNeedsDisplay();
-                h = true;
+                handled = true;
             }
 
-            return h;
+            return handled;
         }
 
         private void ScaleTime(double scale)
