@@ -830,8 +830,8 @@ namespace Circuit
 
             var t0 = touches[0];
 
-            var tovertime = false;
-            var dt = _lastTimeGraph.GetTimeBarTimeAtPoint(t0.CanvasLocation, out tovertime);
+            var onNub = false;
+            var dt = _lastTimeGraph.GetTimeBarTimeAtPoint(t0.CanvasLocation, out onNub);
 
             // Two active touches moving the same way horizontally pan time. Any other two-finger
             // motion is treated as a pinch that scales the duration.
@@ -883,7 +883,7 @@ namespace Circuit
 
                 handled = true;
             }
-            else if (_panning || tovertime)
+            else if (_panning || onNub)
             {
                 //Start a new pan
                 if (!_panning)
@@ -895,7 +895,7 @@ namespace Circuit
 
                 Paused = true;
 
-                var dt0 = _lastTimeGraph.GetTimeBarTimeAtPoint(_panStartPt, out tovertime);
+                var dt0 = _lastTimeGraph.GetTimeBarTimeAtPoint(_panStartPt, out onNub);
                 var ddt = dt - dt0;
 
                 _timeOffset = _panStartOffset + ddt;
