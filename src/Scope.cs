@@ -1020,11 +1020,11 @@ namespace Circuit
             }
 
             // 33 px is left under the graph for the time bar and the record button drawn there.
-            var graphRect = new RectangleF(frame.Left, frame.Top, frame.Width, frame.Height - valuesHeight - 33);
+            var graphRect = new RectangleF(frame.Left, frame.Top, frame.Width, frame.Height - valuesHeight - TimeGraph.ControlPanelHeight);
             this.GraphArea = graphRect;
 
             graphics.BeginEntity(_uiEntity);
-            this.recordButton.Frame = new RectangleF(graphRect.Left + 2, graphRect.Bottom, 66, 33);
+            this.recordButton.Frame = new RectangleF(graphRect.Left + 2, graphRect.Bottom, 66, TimeGraph.ControlPanelHeight);
             recordButton.Checked = !Paused;
             recordButton.Draw(graphics);
 
@@ -1606,7 +1606,7 @@ namespace Circuit
                 var tracks = this.GetTracks();
                 // Export covers at most 2048 records, minus 4. With fewer than 4 records numHist
                 // is negative, so only the heading line is written.
-                var numHist = Math.Min(this._numRecords, 2048) - 4;
+                var numHist = Math.Min(this._numRecords, TrackValues.Capacity) - 4;
 
                 //Write heading
                 output.Write("\"Time\"");
