@@ -4751,15 +4751,15 @@ namespace Circuit
             private int dest;
             private CircuitElm firstElm;
             private int type;
-            private CirSim S;
+            private CirSim sim;
 
             public FindPathInfo(int t, CircuitElm e, int d, CirSim sim)
             {
-                S = sim;
+                this.sim = sim;
                 dest = d;
                 type = t;
                 firstElm = e;
-                used = new bool[S.nodeList.Count];
+                used = new bool[sim.nodeList.Count];
             }
 
             public bool findPath(int n1)
@@ -4779,9 +4779,9 @@ namespace Circuit
                     return false;
                 used[n1] = true;
 
-                for (int i = 0; i != S.elmList.Count; i++)
+                for (int i = 0; i != sim.elmList.Count; i++)
                 {
-                    CircuitElm ce = S.elmList[i];
+                    CircuitElm ce = sim.elmList[i];
                     if (ce == firstElm)
                         continue;
                     if (type == INDUCT && ce is CurrentElm)
