@@ -561,8 +561,7 @@ namespace Circuit
             _listLock.EnterReadLock();
             try
             {
-                List<CircuitElm> allElms = new List<CircuitElm>(elmList);
-                return allElms;
+                return new List<CircuitElm>(elmList);
             }
             finally
             {
