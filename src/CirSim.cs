@@ -2717,12 +2717,6 @@ namespace Circuit
         }
 
         /// <summary>
-        /// Three passes: posts of selected elements, posts of others, then end points of all. The
-        /// first pass with any hit ends the search, and within a pass the nearest point inside
-        /// radius wins. Otherwise the first element whose bounding box holds the point is returned,
-        /// with Post and Point null.
-        /// </summary>
-        /// <summary>
         /// A touch finds posts and end points within half a grid cell.
         /// </summary>
         public Hit HitTest(PointF pt)
@@ -2730,6 +2724,12 @@ namespace Circuit
             return HitTest(pt, GridSize / 2);
         }
 
+        /// <summary>
+        /// Three passes: posts of selected elements, posts of others, then end points of all. The
+        /// first pass with any hit ends the search, and within a pass the nearest point inside
+        /// radius wins. Otherwise the first element whose bounding box holds the point is returned,
+        /// with Post and Point null.
+        /// </summary>
         public Hit HitTest(PointF pt, float radius)
         {
             var hit = new Hit();
