@@ -256,15 +256,15 @@ namespace Circuit
         /// <summary>
         /// FileMode.Create truncates, so the file always holds just these three lines.
         /// </summary>
-        static void SaveMeta(string MetaFilePath, string Id, string Name, int _currentRevisionIndex)
+        static void SaveMeta(string metaFilePath, string appId, string name, int currentRevisionIndex)
         {
             var store = IsolatedStorageFile.GetUserStoreForApplication();
-            using (var fs = store.OpenFile(MetaFilePath, System.IO.FileMode.Create, FileAccess.Write, FileShare.Read))
+            using (var fs = store.OpenFile(metaFilePath, System.IO.FileMode.Create, FileAccess.Write, FileShare.Read))
             using (var writer = new StreamWriter(fs, Encoding.UTF8))
             {
-                writer.WriteLine(Id);
-                writer.WriteLine(Name);
-                writer.WriteLine(_currentRevisionIndex);
+                writer.WriteLine(appId);
+                writer.WriteLine(name);
+                writer.WriteLine(currentRevisionIndex);
             }
         }
 
