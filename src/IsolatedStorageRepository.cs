@@ -95,8 +95,7 @@ namespace Circuit
             {
                 get
                 {
-                    string location = Path.Combine(_repo._isolatedStorageDir, "rev" + Id + ".cir");
-                    return location;
+                    return Path.Combine(_repo._isolatedStorageDir, "rev" + Id + ".cir");
                 }
             }
 
@@ -109,12 +108,11 @@ namespace Circuit
             {
                 get
                 {
-                    var logLine = string.Format(
+                    return string.Format(
                         "id={0}&title={1}&time={2}",
                         Id,
                         Uri.EscapeDataString(Title),
                         Time.ToString("s", CultureInfo.InvariantCulture));
-                    return logLine;
                 }
             }
         }
