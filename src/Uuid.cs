@@ -26,8 +26,7 @@ namespace Circuit
 						cs [19] = Ys [_rand.Next (4)];
 						cs [23] = '-';
 		
-						var s = new string (cs);
-						return s;
+						return new string (cs);
 		}
 	}
 }
