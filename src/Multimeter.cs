@@ -180,7 +180,7 @@ namespace Circuit
 				var f = Frame;
 				float y = VerticalPadding;
 				int x = 28;
-				float pp = f.Width;
+				float right = f.Width;
 
 				if (DrawBackground) {
 					c.SetColor (BackColor);
@@ -244,21 +244,21 @@ namespace Circuit
 
 						var valW = metrics.StringWidth (val);
 						// The value is right-aligned against the left edge of the units column.
-						var valP = new PointF (pp - valW - _unitsWidth, y + _lineHeight - _valFontHeight);
+						var valP = new PointF (right - valW - _unitsWidth, y + _lineHeight - _valFontHeight);
 						c.DrawString (val, valP, ValFont);
 						if (units.Length > 0)
-							c.DrawString (units, new RectangleF (pp - _unitsWidth, y + _lineHeight - _unitsFontHeight - 3, _unitsWidth, _unitsFontHeight), UnitsFont);
+							c.DrawString (units, new RectangleF (right - _unitsWidth, y + _lineHeight - _unitsFontHeight - 3, _unitsWidth, _unitsFontHeight), UnitsFont);
 				
 						if (doDrawCircle) {
 							hits.Add (new HitRegion {
 								InfoIndex = i,
-								Rect = new RectangleF (valP.X - 22, y, pp - (valP.X - 22), _lineHeight),
+								Rect = new RectangleF (valP.X - 22, y, right - (valP.X - 22), _lineHeight),
 							});
 						}
 					} else {
 						// Plain label lines
 						// Start with the big fonts and then apply the smaller ones when necessary
-						var w = pp - x;
+						var w = right - x;
 						// If no font fits, the loop ends with the smallest one still set, and that
 						// font is used to draw.
 						for (var fontIndex = 0; fontIndex < _labelFonts.Length; fontIndex++) {
