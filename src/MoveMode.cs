@@ -89,27 +89,27 @@ namespace Circuit
                 }
             }
 
-            var b = false; 
+            var handled = false; 
 
             // if all touches are complete, then process this as a single end touch
             if (activeTouches.Count == 0)
             {
                 if (!canScroll)
                 {
-                    b = base.TouchesEnded(circuit, touches);
+                    handled = base.TouchesEnded(circuit, touches);
                 }
                 else if (canScroll && !isScrolling)
                 {
                     var firstTouches = touches.Take(1).ToArray();
                     base.TouchesBegan(circuit, firstTouches);
-                    b = base.TouchesEnded(circuit, firstTouches);
+                    handled = base.TouchesEnded(circuit, firstTouches);
                 }
 
                 canScroll = false;
                 isScrolling = false;
             }
 
-            return b;
+            return handled;
 
         }
     }
