@@ -6,13 +6,13 @@ using System.Linq;
 namespace Circuit {
 	/// <summary>
 	/// A circuit repository is used to store all information about a circuit
-	/// for the purposes of saving and undo. The var in the repo has information about
+	/// for the purposes of saving and undo. The circuit in the repo has information about
 	/// the name, folder, etc...
 	/// </summary>
 	public interface ICircuitRepository {
 
 		/// <summary>
-		/// Unique identifier for this var.
+		/// Unique identifier for this circuit.
 		/// </summary>
 		string AppId { get; }
 
@@ -32,31 +32,31 @@ namespace Circuit {
 		IEnumerable<string> Folders { get; }
 
 		/// <summary>
-		/// Dump of the var to store this version.
+		/// Dump of the circuit to store this version.
 		/// </summary>
 		string CurrentRevisionDump { get; }
 
 		/// <summary>
-		/// This stores the var in a persistent state.
+		/// This stores the circuit in a persistent state.
 		/// </summary>
 		void Save (string editTitle, string previousState, string currentState);
 
 		/// <summary>
 		/// Gets whether or not the repository supports sharing revisions. If true
-		/// the var can be shared to both Metro and Pro applications.
+		/// the circuit can be shared to both Metro and Pro applications.
 		/// </summary>
 		bool CanShare { get; set; }
 
 		/// <summary>
-		/// Perform one undo, revert to the previous var version.
+		/// Perform one undo, revert to the previous circuit version.
 		/// </summary>
-		/// <returns>The dump of the reverted var.</returns>
+		/// <returns>The dump of the reverted circuit.</returns>
 		string Undo ();
 
 		/// <summary>
-		/// Perform one redo, revert to the next var version.
+		/// Perform one redo, revert to the next circuit version.
 		/// </summary>
-		/// <returns>The dump of the forwarded var.</returns>
+		/// <returns>The dump of the forwarded circuit.</returns>
 		string Redo ();
 
 		bool CanUndo { get; }
