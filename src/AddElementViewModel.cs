@@ -27,80 +27,80 @@ namespace Circuit
 
             // All placements are whole grid cells: most two-terminal parts span two cells
             // vertically from (_ix, _iy).
-            int x0Offset = TemplateCircuit.GridSize;
+            int gridSize = TemplateCircuit.GridSize;
             CircuitElm stub;
             // Sources are given the lower point first, so they start below their end point. Other
             // two-terminal parts start at the top.
-            stub = new VoltageElm(TemplateCircuit, _ix,_iy+2 * x0Offset,_ix,_iy, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new GroundElm(TemplateCircuit, _ix,_iy, _ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new VoltageElm(TemplateCircuit, _ix,_iy+2 * gridSize,_ix,_iy, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new GroundElm(TemplateCircuit, _ix,_iy, _ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
             // The token string is parsed as the element's saved settings, so one element type can
             // appear more than once as different palette entries.
-            stub = new VoltageElm(TemplateCircuit, _ix,_iy+2 * x0Offset,_ix,_iy, 0, new StringTokenizer("1 1")); AddElement(stub);
-            stub = new VoltageElm(TemplateCircuit, _ix,_iy+2 * x0Offset,_ix,_iy, 0, new StringTokenizer("2 1 2.5 2.5 0 0.5")); AddElement(stub);
-            stub = new RailElm(TemplateCircuit, _ix,_iy+2 * x0Offset,_ix,_iy, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new SweepElm(TemplateCircuit, _ix,_iy+2 * x0Offset,_ix,_iy, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new IC78xxElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new CurrentElm(TemplateCircuit, _ix,_iy+2 * x0Offset,_ix,_iy, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new ResistorElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new CapacitorElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new InductorElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new VoltageElm(TemplateCircuit, _ix,_iy+2 * gridSize,_ix,_iy, 0, new StringTokenizer("1 1")); AddElement(stub);
+            stub = new VoltageElm(TemplateCircuit, _ix,_iy+2 * gridSize,_ix,_iy, 0, new StringTokenizer("2 1 2.5 2.5 0 0.5")); AddElement(stub);
+            stub = new RailElm(TemplateCircuit, _ix,_iy+2 * gridSize,_ix,_iy, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new SweepElm(TemplateCircuit, _ix,_iy+2 * gridSize,_ix,_iy, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new IC78xxElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new CurrentElm(TemplateCircuit, _ix,_iy+2 * gridSize,_ix,_iy, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new ResistorElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new CapacitorElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new InductorElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
             // Text starts one grid cell left of the cursor and ends at it. Its rightmost post is
             // therefore _ix, and the cursor still moves right.
-            stub = new TextElm(TemplateCircuit, _ix - x0Offset,_iy,_ix,_iy, 9, new StringTokenizer("")); AddElement(stub);
-            stub = new MicrophoneElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new SpeakerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new BuzzerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new DCMotorElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new TextElm(TemplateCircuit, _ix - gridSize,_iy,_ix,_iy, 9, new StringTokenizer("")); AddElement(stub);
+            stub = new MicrophoneElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new SpeakerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new BuzzerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new DCMotorElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
 
-            stub = new LedElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset,0, new StringTokenizer(""));AddElement(stub);
-            stub = new LampElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new PotElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new SwitchElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new LedElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize,0, new StringTokenizer(""));AddElement(stub);
+            stub = new LampElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new PotElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new SwitchElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
             // Three-terminal parts lie horizontally at mid-height and reach two cells right of the
             // cursor, so the cursor moves further after them.
-            stub = new Switch2Elm(TemplateCircuit, _ix,_iy+x0Offset,_ix+2 * x0Offset,_iy+x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new AnalogSwitchElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new AnalogSwitch2Elm(TemplateCircuit, _ix,_iy+x0Offset,_ix+2 * x0Offset,_iy+x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new RelayElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+2 * x0Offset,_iy+x0Offset, 0, new StringTokenizer("2")); AddElement(stub);
-            stub = new TransformerElm(TemplateCircuit, _ix,_iy,_ix+2 * x0Offset,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new DiodeElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new ZenerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new ScrElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new TransistorElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+2 * x0Offset,_iy+x0Offset,0, new StringTokenizer("1")); AddElement(stub);
-            stub = new TransistorElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+2 * x0Offset,_iy+x0Offset,0, new StringTokenizer("-1")); AddElement(stub);
-            stub = new MosfetElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+2 * x0Offset,_iy+x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new MosfetElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+2 * x0Offset,_iy+x0Offset,1, new StringTokenizer("")); AddElement(stub);
-            stub = new JfetElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+2 * x0Offset,_iy+x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new JfetElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+2 * x0Offset,_iy+x0Offset,1, new StringTokenizer("")); AddElement(stub);
+            stub = new Switch2Elm(TemplateCircuit, _ix,_iy+gridSize,_ix+2 * gridSize,_iy+gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new AnalogSwitchElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new AnalogSwitch2Elm(TemplateCircuit, _ix,_iy+gridSize,_ix+2 * gridSize,_iy+gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new RelayElm(TemplateCircuit, _ix,_iy+gridSize,_ix+2 * gridSize,_iy+gridSize, 0, new StringTokenizer("2")); AddElement(stub);
+            stub = new TransformerElm(TemplateCircuit, _ix,_iy,_ix+2 * gridSize,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new DiodeElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new ZenerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new ScrElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new TransistorElm(TemplateCircuit, _ix,_iy+gridSize,_ix+2 * gridSize,_iy+gridSize,0, new StringTokenizer("1")); AddElement(stub);
+            stub = new TransistorElm(TemplateCircuit, _ix,_iy+gridSize,_ix+2 * gridSize,_iy+gridSize,0, new StringTokenizer("-1")); AddElement(stub);
+            stub = new MosfetElm(TemplateCircuit, _ix,_iy+gridSize,_ix+2 * gridSize,_iy+gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new MosfetElm(TemplateCircuit, _ix,_iy+gridSize,_ix+2 * gridSize,_iy+gridSize,1, new StringTokenizer("")); AddElement(stub);
+            stub = new JfetElm(TemplateCircuit, _ix,_iy+gridSize,_ix+2 * gridSize,_iy+gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new JfetElm(TemplateCircuit, _ix,_iy+gridSize,_ix+2 * gridSize,_iy+gridSize,1, new StringTokenizer("")); AddElement(stub);
             // The op-amp reaches four cells and the gates three, which widens the step after each
             // of them.
-            stub = new OpAmpElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+4 * x0Offset,_iy+x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new AdcElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new DacElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new InverterElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+3 * x0Offset,_iy+x0Offset,0,new StringTokenizer("2")); AddElement(stub);
-            stub = new AndGateElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+3 * x0Offset,_iy+x0Offset,0,new StringTokenizer("2")); AddElement(stub);
-            stub = new NandGateElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+3 * x0Offset,_iy+x0Offset,0,new StringTokenizer("2")); AddElement(stub);
-            stub = new OrGateElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+3 * x0Offset,_iy+x0Offset, 0,new StringTokenizer("2")); AddElement(stub);
-            stub = new NorGateElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+3 * x0Offset,_iy+x0Offset,0, new StringTokenizer("2")); AddElement(stub);
-            stub = new XorGateElm(TemplateCircuit, _ix,_iy+x0Offset,_ix+3 * x0Offset,_iy+x0Offset,0, new StringTokenizer("2"));AddElement(stub);
-            stub = new TimerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset,2, new StringTokenizer("")); AddElement(stub);
-            stub = new JKFlipFlopElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new DFlipFlopElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new CounterElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new OpAmpElm(TemplateCircuit, _ix,_iy+gridSize,_ix+4 * gridSize,_iy+gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new AdcElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new DacElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new InverterElm(TemplateCircuit, _ix,_iy+gridSize,_ix+3 * gridSize,_iy+gridSize,0,new StringTokenizer("2")); AddElement(stub);
+            stub = new AndGateElm(TemplateCircuit, _ix,_iy+gridSize,_ix+3 * gridSize,_iy+gridSize,0,new StringTokenizer("2")); AddElement(stub);
+            stub = new NandGateElm(TemplateCircuit, _ix,_iy+gridSize,_ix+3 * gridSize,_iy+gridSize,0,new StringTokenizer("2")); AddElement(stub);
+            stub = new OrGateElm(TemplateCircuit, _ix,_iy+gridSize,_ix+3 * gridSize,_iy+gridSize, 0,new StringTokenizer("2")); AddElement(stub);
+            stub = new NorGateElm(TemplateCircuit, _ix,_iy+gridSize,_ix+3 * gridSize,_iy+gridSize,0, new StringTokenizer("2")); AddElement(stub);
+            stub = new XorGateElm(TemplateCircuit, _ix,_iy+gridSize,_ix+3 * gridSize,_iy+gridSize,0, new StringTokenizer("2"));AddElement(stub);
+            stub = new TimerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize,2, new StringTokenizer("")); AddElement(stub);
+            stub = new JKFlipFlopElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new DFlipFlopElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new CounterElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
 
             // Without an accelerometer the palette has one part fewer, and every later part shifts
             // left by that part's width.
             if (supportsAccelerometer) {
-                stub = new AccelerometerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
+                stub = new AccelerometerElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
             }
 
-            stub = new BcdToSevenSegElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new SevenSegElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
-            stub = new IC7400Elm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new BcdToSevenSegElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new SevenSegElm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
+            stub = new IC7400Elm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("")); AddElement(stub);
             // The token selects which chip this IC7400Elm models; the first one has no token and
             // keeps its default.
-            stub = new IC7400Elm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("74166")); AddElement(stub);
-            stub = new IC7400Elm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * x0Offset, 0, new StringTokenizer("74157")); AddElement(stub);
+            stub = new IC7400Elm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("74166")); AddElement(stub);
+            stub = new IC7400Elm(TemplateCircuit, _ix,_iy,_ix,_iy+2 * gridSize, 0, new StringTokenizer("74157")); AddElement(stub);
 
             //Draw to fill in the label content.
             var g = new NullGraphics ();
