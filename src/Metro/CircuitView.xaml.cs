@@ -131,8 +131,7 @@ namespace Circuit.Metro
 			if (_adding) {
 				var elm = App.ViewModel.LastPickedElement;
 				if (elm != null) {
-					var c = elm.Element;
-					_editor.AddElement (c);
+					_editor.AddElement (elm.Element);
 				}
 				_adding = false;
 			}
