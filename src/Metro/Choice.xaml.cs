@@ -23,8 +23,7 @@ namespace Circuit.Metro
         {
             // The Choice object was stored in NavStore under this key before navigating here. The
             // page binds straight to it.
-            Circuit.Choice c = NavStore.Fetch(NavigationContext.QueryString["key"]);
-            this.DataContext = c;
+            this.DataContext = NavStore.Fetch(NavigationContext.QueryString["key"]);
         }
 
         private void Items_SelectionChanged(object sender, SelectionChangedEventArgs e)
