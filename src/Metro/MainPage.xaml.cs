@@ -190,11 +190,10 @@ namespace Circuit.Metro
 
         public static StandardTileData GetTileData(IsolatedStorageRepository repo)
         {
-            var tileData = new StandardTileData {
+            return new StandardTileData {
                 Title = repo.Name,
                 BackgroundImage = new Uri("isostore:/Shared/ShellContent/"+repo.AppId+".jpg", UriKind.Absolute),
             };
-            return tileData;
         }
 
         private void CircuitMenu_PinToStart(object sender, RoutedEventArgs e)
