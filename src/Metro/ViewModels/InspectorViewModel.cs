@@ -17,8 +17,7 @@ namespace Circuit.Metro.ViewModels
         /// </summary>
         public double MeterHeight  {
             get {
-                var desired = Meter.DesiredHeight;
-                return desired * 480.0 / 320.0;
+                return Meter.DesiredHeight * 480.0 / 320.0;
             }
             set {
 
@@ -77,8 +76,7 @@ namespace Circuit.Metro.ViewModels
                 HeadingText = elms [0].ElementTypeName;
                 MeterVisibilty = Visibility.Visible;
                 foreach (var info in elms [0].GetEditValues(editMeterReadings:true)) {
-                    var editInfoViewModel = new EditInfoViewModel (info);
-                    EditInfos.Add(editInfoViewModel);
+                    EditInfos.Add(new EditInfoViewModel (info));
                 }
                 // The element is attached after its editors are built. Update runs before the
                 // height notification so the height reflects the new element.
