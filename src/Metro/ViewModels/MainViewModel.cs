@@ -230,8 +230,7 @@ namespace Circuit.Metro.ViewModels
         /// </summary>
         public CircuitViewModel GetViewModelFromPath(string path)
         {
-            var allVms = Home.Concat(Examples).Where(c => c.Repository.StoragePath == path);
-            return allVms.FirstOrDefault();
+            return Home.Concat(Examples).Where(c => c.Repository.StoragePath == path).FirstOrDefault();
         }
 
         public bool IsTrial {
