@@ -180,10 +180,10 @@ namespace Circuit.Metro.ViewModels
                     var vm = list.Where(c => c.Title == name).FirstOrDefault();
                     if (vm == null) {
                         var dump = "";
-                        using (var r2 = new StreamReader(
+                        using (var dumpReader = new StreamReader(
                             Application.GetResourceStream(new Uri("Examples\\" + epath, UriKind.Relative)).Stream,
                             Encoding.UTF8)) {
-                            dump = r2.ReadToEnd();
+                            dump = dumpReader.ReadToEnd();
                         }
                         var repo = IsolatedStorageRepository.Create("Examples\\" + Uuid.NewUuid(), name, dump);
                         list.Add(new CircuitViewModel(repo));
