@@ -207,17 +207,17 @@ namespace Circuit.Metro.ViewModels
 
         private static void DumpIso(string root, IsolatedStorageFile iso, StringWriter o, int indent)
         {
-            var id = new string(' ', indent * 4);
+            var indentText = new string(' ', indent * 4);
             try
             {
                 foreach (var f in iso.GetFileNames(root + "*"))
                 {
-                    o.Write(id);
+                    o.Write(indentText);
                     o.WriteLine(f);
                 }
                 foreach (var d in iso.GetDirectoryNames(root + "*"))
                 {
-                    o.Write(id);
+                    o.Write(indentText);
                     o.WriteLine(d);
                     DumpIso(root + d + "\\", iso, o, indent + 1);
                 }
