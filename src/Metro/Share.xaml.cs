@@ -79,22 +79,22 @@ namespace Circuit.Metro
 
 		private void ListBoxItem_MouseLeftButtonDown (object sender, MouseButtonEventArgs e)
 		{
-			var oi = (UIElement)sender;
+			var item = (UIElement)sender;
 			// Press feedback: shift by 4 and shrink; button up or leaving clears the transform.
 			var tg = new TransformGroup ();
 			tg.Children.Add (new TranslateTransform { X = 4, Y = 4 });
 			tg.Children.Add (new ScaleTransform { ScaleX = 0.95, ScaleY = 0.9 });
-			oi.RenderTransform = tg;
+			item.RenderTransform = tg;
 		}
 		private void ListBoxItem_MouseLeftButtonUp (object sender, MouseButtonEventArgs e)
 		{
-			var oi = (UIElement)sender;
-			oi.RenderTransform = null;
+			var item = (UIElement)sender;
+			item.RenderTransform = null;
 		}
 		private void TextBlock_MouseLeave (object sender, System.Windows.Input.MouseEventArgs e)
 		{
-			var oi = (UIElement)sender;
-			oi.RenderTransform = null;
+			var item = (UIElement)sender;
+			item.RenderTransform = null;
 		}
 	}
 }
