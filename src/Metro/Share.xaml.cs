@@ -63,16 +63,16 @@ namespace Circuit.Metro
 			//
 			// Save it
 			//
-			var ms = new MediaLibrary ();
+			var library = new MediaLibrary ();
 			// Repository name plus short date and time, formatted in the current culture.
 			var n = string.Format ("{0} {1}", _circuit.Repository.Name, DateTime.Now.ToString ("g"));
-			var pic = ms.SavePicture (n, stream);
+			var pic = library.SavePicture (n, stream);
 			
 			//
 			// Notify the user
 			//
 			string msg = string.Format ("An image of the circuit is now saved as \"{0}\" in the \"{1}\" album in the Pictures app.", pic.Name, pic.Album);
-			ms.Dispose ();
+			library.Dispose ();
 			stream.Dispose ();
 			MessageBox.Show (msg, "Success!", MessageBoxButton.OK);
 		}
