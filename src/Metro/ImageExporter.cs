@@ -28,10 +28,10 @@ namespace Circuit.Metro
 			g.FillRect(r.X, r.Y, r.Width, r.Height);
 
 			// Highlighting is switched off only for this render and then restored.
-			bool b = cir.ShowHighlight;
+			bool showHighlight = cir.ShowHighlight;
 			cir.ShowHighlight = false;
 			cir.Draw(g);
-			cir.ShowHighlight = b;
+			cir.ShowHighlight = showHighlight;
 
 			var rect = cir.CircuitBoundingBox;
 			// An empty circuit has a zero-size bounds box, which would divide by zero; the padded
