@@ -178,7 +178,6 @@ namespace Circuit
 		
 		public void Draw (CrossGraphics.IGraphics g, float frameTop)
 		{
-			var tg = this;
 			g.SetFont (_timeFont);
 			var m = g.GetFontMetrics ();
 			var timey = m.Height;
@@ -186,15 +185,15 @@ namespace Circuit
 			var timeH = 1.4f * timey;
 			var timeY0 = frameTop + (ControlPanelHeight - timeH) / 2;
 			
-			var dur = tg.DisplayDuration;
+			var dur = DisplayDuration;
 			
 			var durString = Evaluator.PrintString (dur, 1, true) + "s";
 						
-			var barX = tg.Left + TimeCommandAreaWidth;
-			var barWW = (tg.Right) - barX - 6;
+			var barX = Left + TimeCommandAreaWidth;
+			var barWW = Right - barX - 6;
 			double barW = barWW;
-			if (tg.TotalRecordDuration > 0)
-				barW = barW / tg.TotalRecordDuration;
+			if (TotalRecordDuration > 0)
+				barW = barW / TotalRecordDuration;
 			
 			//
 			// Compute duration
@@ -203,7 +202,7 @@ namespace Circuit
 			var durStringW = g.GetFontMetrics ().StringWidth (durString);
 			// The nub width is the displayed share of the recording, at least wide enough for its
 			// label plus 11 px padding.
-			var durW = (float)(barWW * tg.DisplayDuration / tg.RecordDuration);
+			var durW = (float)(barWW * DisplayDuration / RecordDuration);
 			if (durW < durStringW + 11)
 				durW = durStringW + 11;
 			if (durW > barWW)
@@ -211,15 +210,15 @@ namespace Circuit
 			
 			// Maps TimeOffset linearly so 0 puts the nub at the right end and the most negative
 			// offset puts it at barX.
-			var fracd = (durW - barWW) / (tg.DisplayDuration - tg.RecordDuration);
-			var durX = (float)(fracd * TimeOffset + (tg.Right - 6 - durW));
+			var fracd = (durW - barWW) / (DisplayDuration - RecordDuration);
+			var durX = (float)(fracd * TimeOffset + (Right - 6 - durW));
 			if (durX < barX)
 				durX = barX;
 			_timeBarNubRect = new RectangleF (durX, timeY0, durW, ControlPanelHeight);
 			_timeBarRect = new RectangleF (barX, timeY0, barWW, ControlPanelHeight);
-			_timeBarDuration = tg.RecordDuration;
+			_timeBarDuration = RecordDuration;
 			// The bar covers only the still-buffered tail of the total recording time.
-			_timeBarStartTime = tg.TotalRecordDuration - tg.RecordDuration;
+			_timeBarStartTime = TotalRecordDuration - RecordDuration;
 			
 			
 			g.SetColor (CrossGraphics.Colors.Gray);
