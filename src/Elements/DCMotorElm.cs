@@ -11,7 +11,7 @@ namespace Circuit.Elements
 	/// </summary>
 	public class DCMotorElm : CircuitElm
 	{
-		double _nomivalVoltage;
+		double _nominalVoltage;
 		double _freeRunningRPM;
 		double _freeRunningCurrent;
 		double _stallTorqueOzIn;
@@ -59,7 +59,7 @@ namespace Circuit.Elements
 			: base(sim, xa, ya, xb, yb, f)
 		{
 			// Defaults used when the tokenizer throws partway through.
-			_nomivalVoltage = 6;
+			_nominalVoltage = 6;
 			_freeRunningRPM = 200;
 			_freeRunningCurrent = 0.07;
 			_stallCurrent = 1.6;
@@ -71,7 +71,7 @@ namespace Circuit.Elements
 			{
 				// Every parameter is clamped to at least 1e-9 because the model divides by
 				// voltage, stall current, free-running speed and inertia.
-				_nomivalVoltage = Math.Max(1e-9, st.NextDouble(6));
+				_nominalVoltage = Math.Max(1e-9, st.NextDouble(6));
 				_freeRunningRPM = Math.Max(1e-9, st.NextDouble(200));
 				_freeRunningCurrent = Math.Max(1e-9, st.NextDouble(0.07));
 				_stallCurrent = Math.Max(1e-9, st.NextDouble(1.6));
@@ -91,7 +91,7 @@ namespace Circuit.Elements
 
 		public override string dump()
 		{
-			return base.dump() + " " + DV(_nomivalVoltage)
+			return base.dump() + " " + DV(_nominalVoltage)
 				+ " " + DV(_freeRunningRPM)
 				+ " " + DV(_freeRunningCurrent)
 				+ " " + DV(_stallCurrent)
@@ -119,9 +119,9 @@ namespace Circuit.Elements
 		/// </summary>
 		void CalculateModelParams()
 		{
-			_resistance = _nomivalVoltage / _stallCurrent;
+			_resistance = _nominalVoltage / _stallCurrent;
 			_freeRunningVel = _freeRunningRPM * 2 * pi / 60;
-			_kphi = (_nomivalVoltage - _freeRunningCurrent * _resistance) / _freeRunningVel;
+			_kphi = (_nominalVoltage - _freeRunningCurrent * _resistance) / _freeRunningVel;
 			var k = _kphi * _freeRunningCurrent;
 			// Friction torque at free-running speed equals kphi times the free-running current, so
 			// with no load the motor settles at the free-running speed.
@@ -306,7 +306,7 @@ namespace Circuit.Elements
 		public override EditInfo getEditInfo(int n)
 		{
 			if (n == 0)
-				return new EditInfo("Nominal Voltage", _nomivalVoltage);
+				return new EditInfo("Nominal Voltage", _nominalVoltage);
 			if (n == 1)
 				return new EditInfo("Free Running RPM", _freeRunningRPM);
 			if (n == 2)
@@ -325,7 +325,7 @@ namespace Circuit.Elements
 		public override void setEditValue(int n, EditInfo ei)
 		{
 			if (n == 0)
-				_nomivalVoltage = Math.Max(1e-9, ei.Value);
+				_nominalVoltage = Math.Max(1e-9, ei.Value);
 			else if (n == 1)
 				_freeRunningRPM = Math.Max(1e-9, ei.Value);
 			else if (n == 2)
