@@ -281,24 +281,24 @@ namespace Circuit.Elements
 			arr[8] = "P = " + getUnitText(getScopeValue(8), "W");
 		}
 
-		public override bool CanScope(int x)
+		public override bool CanScope(int n)
 		{
-			return 3 <= x && x <= 8;
+			return 3 <= n && n <= 8;
 		}
 
-		public override double getScopeValue(int x)
+		public override double getScopeValue(int n)
 		{
-			if (x == 3)
+			if (n == 3)
 				return volts[0] - volts[1];
-			if (x == 4)
+			if (n == 4)
 				return BackEmf;
-			if (x == 5)
+			if (n == 5)
 				return current;
-			if (x == 6)
+			if (n == 6)
 				return _torque;
-			if (x == 7)
+			if (n == 7)
 				return _angularVel * 60 / (2 * Math.PI);
-			if (x == 8)
+			if (n == 8)
 				return Math.Abs((volts[0] - volts[1]) * current);
 			return 0;
 		}
