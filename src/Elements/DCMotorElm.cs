@@ -247,7 +247,7 @@ namespace Circuit.Elements
 			{
 				// Rotor angle advances one turn per second at free-running speed, scaled by the
 				// real elapsed milliseconds since the last draw.
-				angle += _angularVel / _freeRunningVel * 1.0 * 2 * pi * ((t - _lastDrawTime) / 1000.0);
+				angle += _angularVel / _freeRunningVel * 2 * pi * ((t - _lastDrawTime) / 1000.0);
 				// The remainder keeps the sign, so the angle stays between −2π and 2π, and the red
 				// test covers both halves.
 				angle %= (2 * Math.PI);
