@@ -101,12 +101,12 @@ namespace Circuit.Elements
 
             // Points are added in outline order around the cone and back frame, so reordering them
             // distorts the filled polygon.
-            _shape.AddPoint((float)speakerOut.X, (float)speakerOut.Y);
-            _shape.AddPoint((float)speakerIn.X, (float)speakerIn.Y);
-            _shape.AddPoint((float)backFrameOut.X, (float)backFrameOut.Y);
-            _shape.AddPoint((float)trailCenter.X, (float)trailCenter.Y);
-            _shape.AddPoint((float)leadCenter.X, (float)leadCenter.Y);
-            _shape.AddPoint((float)backFrameIn.X, (float)backFrameIn.Y);
+            _shape.AddPoint(speakerOut.X, speakerOut.Y);
+            _shape.AddPoint(speakerIn.X, speakerIn.Y);
+            _shape.AddPoint(backFrameOut.X, backFrameOut.Y);
+            _shape.AddPoint(trailCenter.X, trailCenter.Y);
+            _shape.AddPoint(leadCenter.X, leadCenter.Y);
+            _shape.AddPoint(backFrameIn.X, backFrameIn.Y);
 
             // The box is widened to 1.3 × ha to enclose the symbol, which reaches ha pixels either
             // side of the lead line.
