@@ -121,8 +121,7 @@ namespace Circuit.Elements
 
             if (Circuit.ShowValues)
             {
-                string s = "";
-                drawValues(g, s, 10);
+                drawValues(g, "", 10);
             }
             doDots(g);
             drawPosts(g);
@@ -139,8 +138,7 @@ namespace Circuit.Elements
         {
             if (n == 1)
             {
-                EditInfo ei = new EditInfo("Peak Amplitude (V)", _peakAmplitude);
-                return ei;
+                return new EditInfo("Peak Amplitude (V)", _peakAmplitude);
             }
 
             return base.getEditInfo(n);
