@@ -627,7 +627,7 @@ namespace Circuit.Elements
             /// input drops below 0.9 V. In between, the previous output is kept. For example, with
             /// 1.2 V on the input the output does not change, whichever state it is in.
             /// </summary>
-            private static void ExecuteScmittInverter(int a, int y, Pin[] pins)
+            private static void ExecuteSchmittInverter(int a, int y, Pin[] pins)
             {
                 double a2 = pins[a].Voltage;
                 // The previous output level is the only memory this chip has, so the result of a
@@ -649,12 +649,12 @@ namespace Circuit.Elements
                 {
                     return;
                 }
-                ExecuteScmittInverter(0, 1, pins);
-                ExecuteScmittInverter(2, 3, pins);
-                ExecuteScmittInverter(4, 5, pins);
-                ExecuteScmittInverter(8, 7, pins);
-                ExecuteScmittInverter(10, 9, pins);
-                ExecuteScmittInverter(12, 11, pins);
+                ExecuteSchmittInverter(0, 1, pins);
+                ExecuteSchmittInverter(2, 3, pins);
+                ExecuteSchmittInverter(4, 5, pins);
+                ExecuteSchmittInverter(8, 7, pins);
+                ExecuteSchmittInverter(10, 9, pins);
+                ExecuteSchmittInverter(12, 11, pins);
             }
         }
 
