@@ -629,15 +629,15 @@ namespace Circuit.Elements
             /// </summary>
             private static void ExecuteSchmittInverter(int a, int y, Pin[] pins)
             {
-                double a2 = pins[a].Voltage;
+                double vin = pins[a].Voltage;
                 // The previous output level is the only memory this chip has, so the result of a
                 // step depends on the one before it.
-                bool y2 = pins[y].value;
-                if (y2 && a2 > VTP)
+                bool lastOutput = pins[y].value;
+                if (lastOutput && vin > VTP)
                 {
                     pins[y].value = false;
                 }
-                else if (!y2 && a2 < VTM)
+                else if (!lastOutput && vin < VTM)
                 {
                     pins[y].value = true;
                 }
