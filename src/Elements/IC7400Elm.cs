@@ -1343,8 +1343,8 @@ namespace Circuit.Elements
                 {
                     return;
                 }
-                bool a2 = pins[0].value && pins[12].value;
-                bool b2 = pins[8].value && pins[9].value;
+                bool a1 = pins[0].value && pins[12].value;
+                bool b1 = pins[8].value && pins[9].value;
                 bool p = pins[10].value;
                 bool n = pins[11].value;
                 // With both expander pins high, Y1 is forced high. With both low, it is the plain
@@ -1353,13 +1353,13 @@ namespace Circuit.Elements
                 if (p && n)
                     pins[7].value = true;
                 else if (!p && !n)
-                    pins[7].value = !a2 && !b2;
+                    pins[7].value = !a1 && !b1;
                 else
-                    pins[7].value = !a2 && !b2 && !p;
+                    pins[7].value = !a1 && !b1 && !p;
 
-                bool a1 = pins[1].value && pins[2].value;
-                bool b1 = pins[3].value && pins[4].value;
-                pins[5].value = !a1 && !b1;
+                bool a2 = pins[1].value && pins[2].value;
+                bool b2 = pins[3].value && pins[4].value;
+                pins[5].value = !a2 && !b2;
             }
         }
 
