@@ -54,11 +54,10 @@ namespace Circuit.Elements
             {
                 if (icBaseType.IsAssignableFrom(type) && type != icBaseType)
                 {
-                    Type icType = type;
                     // The key must match what IC.Name returns, because dump writes Name and the
                     // constructor and setEditValue look it up here again.
                     string name = type.Name.Substring(2);
-                    _icTypes.Add(name, icType);
+                    _icTypes.Add(name, type);
                 }
             }
         }
@@ -312,8 +311,7 @@ namespace Circuit.Elements
             {
                 get
                 {
-                    Type t = GetType();
-                    return t.Name.Substring(2);
+                    return GetType().Name.Substring(2);
                 }
             }
 
@@ -1535,13 +1533,11 @@ namespace Circuit.Elements
                 }
 
                 bool shcp = pins[10].value;
-                bool lastshcp = _lastShcp;
                 // Edges are found against the levels stored at the end of the previous step.
-                bool shcpe = !lastshcp && shcp;
+                bool shcpe = !_lastShcp && shcp;
 
                 bool stcp = pins[11].value;
-                bool laststcp = _lastStcp;
-                bool stcpe = !laststcp && stcp;
+                bool stcpe = !_lastStcp && stcp;
 
                 bool oeNeg = pins[12].value;
                 bool mr = pins[9].value;
@@ -2191,8 +2187,7 @@ namespace Circuit.Elements
                 string s = ei.Choice.SelectedItem.Split(' ')[0];
                 // A new instance is created, so counter and register state is not carried over
                 // from the previous chip.
-                IC ic = MakeIC(s);
-                _ic = ic;
+                _ic = MakeIC(s);
                 SetupPins();
                 UpdatePoints();
             }
