@@ -1851,17 +1851,17 @@ namespace Circuit.Elements
                 // Counts the run of high (inactive) inputs from input 7 downward. The count equals
                 // the inverted code of the winning input. For example, with inputs 7 and 6 high
                 // and 5 low, the count is 2, which is 5 with all three bits inverted.
-                int info = 0;
+                int count = 0;
                 for (int i = 7; i >= 0; --i)
                 {
                     if (!_inputs[i])
                     {
                         break;
                     }
-                    info++;
+                    count++;
                 }
                 // All eight inputs are high, so there is no request: GS goes high and EO low.
-                if (info == 8)
+                if (count == 8)
                 {
                     // GS is inactive
                     Write3BitBinary(7, 8, 6, 5, pins);
@@ -1870,7 +1870,7 @@ namespace Circuit.Elements
                     return;
                 }
                 // A0 is at index 8 and takes the low bit, while A2 is at index 5.
-                Write3BitBinary(info, 8, 6, 5, pins);
+                Write3BitBinary(count, 8, 6, 5, pins);
                 pins[13].value = false; // GS
                 pins[14].value = true; // EO
             }
