@@ -12,7 +12,7 @@ namespace Circuit.Elements
 	/// </summary>
 	public class ScrElm : CircuitElm
 	{
-		const double vt = 0.025865;
+		const double vt = Diode.vt;
 		const double isat = 1e-14;
 		const double offResistance = 1e7;
 		const int gsize = 32;
@@ -122,10 +122,10 @@ namespace Circuit.Elements
 					v = vt * Math.Log(v / vt);
 				Circuit.converged = false;
 			}
-			else if (Math.Abs(v - vold) > .001)
+			else if (Math.Abs(v - vold) > Diode.tolerance)
 				Circuit.converged = false;
 			double ex = Math.Exp(v / vt);
-			geq = isat * ex / vt + 1e-12;
+			geq = isat * ex / vt + Diode.gmin;
 			ieq = isat * (ex - 1) - geq * v;
 			Circuit.stampConductance(a, b, geq);
 			Circuit.stampCurrentSource(a, b, ieq);
