@@ -112,7 +112,7 @@ namespace Circuit.Elements
 			bool above = vgk > vpk;
 			if (above != _lastAbove)
 				vpk = vgk;
-			if (Math.Abs(vpk - _lastvpk) > .001 || Math.Abs(vgk - _lastvgk) > .001)
+			if (Math.Abs(vpk - _lastvpk) > Diode.tolerance || Math.Abs(vgk - _lastvgk) > Diode.tolerance)
 				Circuit.converged = false;
 			_lastvpk = vpk;
 			_lastvgk = vgk;
